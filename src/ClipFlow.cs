@@ -126,7 +126,7 @@ namespace PeakCoinMod
 
         static void EnsureSelection()
         {
-            _selected = Builtin;
+            if (_selected == null || !Providers.Contains(_selected)) _selected = Builtin;
         }
 
         /// <summary>按配置时长播一段短片。</summary>

@@ -35,6 +35,9 @@ namespace PeakCoinMod
             ModContext.LogInfo = s => Log.LogInfo(s);
             ModContext.LogWarn = s => Log.LogWarning(s);
             ModContext.LogError = s => Log.LogError(s);
+            ModLog.Info = ModContext.LogInfo;
+            ModLog.Warn = ModContext.LogWarn;
+            ModLog.Error = ModContext.LogError;
             ModContext.Version = "3.5.0";
             ModContext.Guid = "com.github.jallaria.modname";
             ModContext.HostUiPresent = true;

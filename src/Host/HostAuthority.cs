@@ -327,7 +327,7 @@ namespace PeakCoinMod.Host
                 BroadcastModState();
             }
             // 补丁开关需要随之变化。
-            ModRuntime.Refresh(reapply: false);
+            ModRuntime.Refresh(force: false);
         }
 
         /// <summary>设置 enabled（仅当 allHave 为真时允许打开）。返回是否成功。</summary>
@@ -345,7 +345,7 @@ namespace PeakCoinMod.Host
                 }
             }
             ModRuntime.Enabled = on;
-            ModRuntime.Refresh(reapply: false);
+            ModRuntime.Refresh(force: false);
             BroadcastModState();
             if (on)
             {
