@@ -43,6 +43,7 @@ namespace PeakCoinMod
             ModContext.HostUiPresent = true;
             HudScaleConfig = Config.Bind("界面", "HudScale", 1.0f, "HUD 缩放（1 = 跟随分辨率）。");
             ModContext.HudScale = HudScaleConfig.Value;
+            BilibiliClipResolver.ApiBase = Config.Bind("网络", "VideoApiBase", "https://api.bilibili.com", "视频站 API 地址（测试时可指向本地替身，如 http://127.0.0.1:PORT）").Value;
             ModRuntime.Init();
 
             HostPlugin.Init(Logger);

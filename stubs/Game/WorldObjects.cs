@@ -42,6 +42,7 @@ public class Luggage : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Interact_CastFinished(Character interactor)
     {
+        OpenedBy(interactor);
         if (photonView == null || photonView.ViewID == 0) OpenLuggageRPC();
         else photonView.RPC("OpenLuggageRPC", RpcTarget.All);
     }
@@ -52,6 +53,9 @@ public class Luggage : MonoBehaviour
         timesOpened++;
         Open();
     }
+
+    /// <summary>What opening does to the one who opened it (on the opener's machine).</summary>
+    protected virtual void OpenedBy(Character interactor) { }
 
     /// <summary>An ordinary chest: the master spawns one item on top of it.</summary>
     protected virtual void Open()
@@ -81,14 +85,13 @@ public class RespawnChest : Luggage
     }
 }
 
-/// <summary>A cursed chest: better loot, and everyone nearby (here: everyone) gets some curse.</summary>
+/// <summary>A cursed chest: loot like any chest, and a little curse for the one who opens it.</summary>
 public class LuggageCursed : Luggage
 {
-    protected override void Open()
+    protected override void OpenedBy(Character interactor)
     {
-        base.Open();
-        foreach (Character c in Character.AllCharacters)
-            if (c != null && c.refs.afflictions != null && c.IsLocal) c.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, 0.05f);
+        if (interactor != null && interactor.refs.afflictions != null)
+            interactor.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Curse, 0.05f);
     }
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): audio — AudioSource, AudioClip, AudioSettings. Nothing
 // is mixed or heard: a source keeps its settings and its play state (a clip that does not loop stops
-// once its length has passed in engine time); OnAudioFilterRead is never called by the engine here —
+// once its length has passed in engine time; a source without a clip plays until stopped); OnAudioFilterRead is never called by the engine here —
 // a test plays the audio thread's part by calling a component's OnAudioFilterRead itself.
 using System;
 
@@ -86,17 +86,19 @@ namespace UnityEngine
         /// <summary>Seconds into the clip.</summary>
         public float time { get; set; }
 
-        /// <summary>Starts the clip from the beginning; without a clip nothing plays.</summary>
+        /// <summary>
+        /// Starts the clip from the beginning. Without a clip the source still plays (the filters on
+        /// its GameObject would generate the sound) until stopped.
+        /// </summary>
         public void Play()
         {
-            if (clip == null) { isPlaying = false; return; }
             isPlaying = true;
             time = 0f;
             _playFrame = Time.frameCount;
         }
         public void Stop() { isPlaying = false; time = 0f; }
         public void Pause() { isPlaying = false; }
-        public void UnPause() { if (clip != null) { isPlaying = true; _playFrame = Time.frameCount; } }
+        public void UnPause() { isPlaying = true; _playFrame = Time.frameCount; }
         public void PlayOneShot(AudioClip oneShot) { }
         public void PlayOneShot(AudioClip oneShot, float volumeScale) { }
 

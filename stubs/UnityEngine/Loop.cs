@@ -48,7 +48,11 @@ namespace UnityEngine
             try
             {
                 foreach (Component c in snapshot)
-                    if (Eligible(c)) Send(c, "OnGUI", null, NoArgs);
+                {
+                    if (!Eligible(c)) continue;
+                    GUI.color = Color.white; // each script's OnGUI starts from the default tint
+                    Send(c, "OnGUI", null, NoArgs);
+                }
             }
             finally { ImGui.EndPass(); }
             Input.EndFrame();

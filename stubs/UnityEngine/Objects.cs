@@ -27,7 +27,7 @@ namespace UnityEngine
     public class Object
     {
         private static int _nextId;
-        private readonly int _instanceId = --_nextId; // Unity's runtime ids are negative
+        private readonly int _instanceId = System.Threading.Interlocked.Decrement(ref _nextId); // runtime ids are negative, as in Unity
         private string _name = "";
         internal bool _destroyed;
         internal bool _dontDestroyOnLoad;
