@@ -90,8 +90,8 @@ namespace UnityEngine
 
         /// <summary>
         /// For tests: destroys every GameObject and component (no OnDestroy), clears the queues,
-        /// the screen, the Resources registrations and delayed destroys, puts Time back to 0 and
-        /// Input, Cursor and GUI state back to their defaults.
+        /// the screen, the Resources registrations and delayed destroys, and puts Input, Cursor and
+        /// GUI state back to their defaults. Time keeps running, as it does in a real process.
         /// </summary>
         public static void Reset()
         {
@@ -101,7 +101,6 @@ namespace UnityEngine
             _gameObjects.Clear();
             _destroyLater.Clear();
             Resources.Clear();
-            Time.ResetClock();
             Input.ResetState();
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
@@ -201,13 +200,6 @@ namespace UnityEngine
             unscaledTime += dt;
             deltaTime = dt * timeScale;
             time += deltaTime;
-        }
-
-        internal static void ResetClock()
-        {
-            frameCount = 0;
-            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
-            timeScale = 1f;
         }
     }
 
