@@ -1,7 +1,8 @@
 /*
  * Host-side patches: while the host panel (HostUI) is open, three of them free the cursor, refuse
  * character input and skip pause handling. The fourth makes the master client check each human
- * player's pickup through HostAuthority first.
+ * player's pickup through HostAuthority first. The fifth settles the boarding gate on the master
+ * client when the run's end-of-run boarding starts.
  */
 using HarmonyLib;
 using Photon.Pun;
@@ -69,6 +70,15 @@ namespace PeakCoinMod.Host
                 return false;
             }
             return true;
+        }
+    }
+
+    [HarmonyPatch(typeof(RunManager), "RPCA_BoardPlane")]
+    internal static class Patch_BoardingGate
+    {
+        private static void Prefix()
+        {
+            if (PhotonNetwork.IsMasterClient) HostAuthority.SettleEndGate();
         }
     }
 }
