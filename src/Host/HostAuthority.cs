@@ -106,6 +106,7 @@ namespace PeakCoinMod.Host
             Peers.Clear();
             _subscribed = false;
             _lastRunId = "";
+            _roomKey = null;
             HostStore.Load();
         }
 
@@ -148,7 +149,7 @@ namespace PeakCoinMod.Host
                 _roomKey = key;
                 Peers.Clear();
                 // 只在进入新房间时具备权威身份后，广播一次当前配置。
-                if (key != null) BroadcastConfig(true);
+                if (key != null) { EnsureSelfLedger(); BroadcastConfig(true); }
             }
             if (!IsMaster) return;
 
@@ -368,6 +369,7 @@ namespace PeakCoinMod.Host
         public static void InitSelf()
         {
             EnsureSelfLedger();
+            SyncLocalWallet();
         }
 
         private static void EnsureSelfLedger()

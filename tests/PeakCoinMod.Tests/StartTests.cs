@@ -26,6 +26,7 @@ namespace PeakCoinMod.Tests
             int port = int.Parse(Regex.Match(host.Lines[i], @"(\d+)$").Value);
             host.WaitFor("配置界面已就绪");
             using var g = Game.OnRelay(port, "Cli", "c", room: "r");
+            g.Until(() => ModRuntime.HostHasMod, "host ack", 20);
             host.Send("key F2");
             host.Send("click 模组：已关闭");
             g.Until(() => ModRuntime.Active, "mod active on client", 20);
