@@ -18,6 +18,7 @@ namespace PeakCoinMod.Host
     {
         private static readonly Dictionary<int, PeerState> Peers = new Dictionary<int, PeerState>();
         private static float _lastBroadcast = -99f;
+        private static bool _broadcastPending;
         private static float _lastRoster = -99f;
         private static string _lastRunId = "";
         /// <summary>房主看到的评价记录（内存 + CSV，不进全局 JSON）。</summary>
@@ -153,6 +154,7 @@ namespace PeakCoinMod.Host
             }
             if (!IsMaster) return;
 
+            if (_broadcastPending) BroadcastConfig(true);
             Prune();
             EvaluateModPresence();
             HostStore.Tick();
@@ -282,7 +284,9 @@ namespace PeakCoinMod.Host
         {
             HostPlugin.EnsurePools();
             if (!IsMaster) return;
-            if (Time.unscaledTime - _lastBroadcast < 0.5f) return;
+            // 间隔内的广播不丢弃：记下来，由 Tick 在间隔过后补发。
+            _broadcastPending = Time.unscaledTime - _lastBroadcast < 0.5f;
+            if (_broadcastPending) return;
             _lastBroadcast = Time.unscaledTime;
             string json = HostPlugin.Settings.ToPeerJson();
             string hash = Protocol.Hash(json);

@@ -621,7 +621,7 @@ namespace PeakCoinMod.Host
             GUILayout.Label("视频目录（客户端本地）", _small, GUILayout.Width(Px(240)));
             // A null folder is shown as the default clips, and that value is stored back on the
             // same pass.
-            s.mediaFolder = GUILayout.TextField(s.mediaFolder ?? "clips", 80, GUILayout.Width(Px(300)));
+            s.mediaFolder = Field(s.mediaFolder ?? "clips", 80, 300);
             GUILayout.EndHorizontal();
 
             GUILayout.Label("— 网络短片（B 站 BV，无需登录）—", _label);
@@ -635,7 +635,7 @@ namespace PeakCoinMod.Host
             IntRow("隐藏每条横幅", ref s.bannerHideCost, 0, 999);
             GUILayout.BeginHorizontal();
             GUILayout.Label("图片目录（客户端本地）", _small, GUILayout.Width(Px(240)));
-            s.bannerFolder = GUILayout.TextField(s.bannerFolder ?? "banners", 80, GUILayout.Width(Px(300)));
+            s.bannerFolder = Field(s.bannerFolder ?? "banners", 80, 300);
             GUILayout.EndHorizontal();
             GUILayout.Label("支持 png / jpg；gif 取第一帧。三条横幅分别挡左上、左下、右下。没有图片时显示下面的文字。", _small);
             // The banner text list is created or padded to at least three entries, because the
@@ -646,7 +646,7 @@ namespace PeakCoinMod.Host
             {
                 GUILayout.BeginHorizontal();
                 GUILayout.Label("横幅" + (i + 1) + "文字", _small, GUILayout.Width(Px(240)));
-                s.bannerTexts[i] = GUILayout.TextField(s.bannerTexts[i] ?? "", 40, GUILayout.Width(Px(360)));
+                s.bannerTexts[i] = Field(s.bannerTexts[i], 40, 360);
                 GUILayout.EndHorizontal();
             }
         }
@@ -703,7 +703,7 @@ namespace PeakCoinMod.Host
                 if (GUILayout.Button(p.kind, _btn, GUILayout.Width(Px(80)))) { p.kind = p.kind == "coins" ? "debt" : (p.kind == "debt" ? "item" : "coins"); AutoSave(); }
                 // Item prizes edit an item name instead of a number. The stored value is kept but
                 // hidden while kind is item.
-                if (p.kind == "item") p.item = GUILayout.TextField(p.item ?? "", 60, GUILayout.Width(Px(160)));
+                if (p.kind == "item") p.item = Field(p.item, 60, 160);
                 else
                 {
                     if (GUILayout.Button("-", _btn, GUILayout.Width(Px(28)))) { p.value = Mathf.Max(0, p.value - 1); AutoSave(); }
@@ -970,7 +970,7 @@ namespace PeakCoinMod.Host
                 var q = s.quests[i];
                 GUILayout.BeginHorizontal();
                 // Quest names are capped at 24 characters.
-                q.name = GUILayout.TextField(q.name ?? "", 24, GUILayout.Width(Px(150)));
+                q.name = Field(q.name, 24, 150);
                 // Kind flips between clip and video; any other value becomes clip on click.
                 if (GUILayout.Button(q.kind, _btn, GUILayout.Width(Px(56)))) { q.kind = q.kind == "clip" ? "video" : "clip"; AutoSave(); }
                 if (GUILayout.Button(string.IsNullOrEmpty(q.pool) ? "pool_net" : q.pool, _btn, GUILayout.Width(Px(86)))) { q.pool = NextPool(q.pool, s); AutoSave(); }
@@ -984,7 +984,8 @@ namespace PeakCoinMod.Host
                 if (GUILayout.Button("-", _btn, GUILayout.Width(Px(24)))) { q.coins = Mathf.Max(0, q.coins - 1); AutoSave(); }
                 GUILayout.Label(q.coins.ToString(), _center, GUILayout.Width(Px(44)));
                 if (GUILayout.Button("+", _btn, GUILayout.Width(Px(24)))) { q.coins++; AutoSave(); }
-                q.enabled = GUILayout.Toggle(q.enabled, q.enabled ? "启用" : "停用", _label, GUILayout.Width(Px(70)));
+                bool qOn = GUILayout.Toggle(q.enabled, q.enabled ? "启用" : "停用", _label, GUILayout.Width(Px(70)));
+                if (qOn != q.enabled) { q.enabled = qOn; AutoSave(); }
                 if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { s.quests.RemoveAt(i); AutoSave(); break; }
                 GUILayout.EndHorizontal();
 
@@ -1069,6 +1070,14 @@ namespace PeakCoinMod.Host
             GUILayout.EndHorizontal();
             GUILayout.EndVertical();
             value = Mathf.Clamp(value, min, max);
+        }
+
+        /// <summary>A settings text field: an edit marks the panel dirty for the next periodic save.</summary>
+        private string Field(string value, int maxLength, float width)
+        {
+            string v = GUILayout.TextField(value ?? "", maxLength, GUILayout.Width(Px(width)));
+            if (v != (value ?? "")) _dirty = true;
+            return v;
         }
 
         private void BoolRow(string label, ref bool value)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using HarmonyLib;
 using PeakCoinPlayer;
@@ -48,6 +49,7 @@ namespace PeakCoinMod.Tests
         private static Game Boot(PlayerOptions o)
         {
             var g = new Game(o.ConfigDir);
+            ClientHistory.Entries.Clear(); // a new session starts with no history
             var stdout = Console.Out;
             Console.SetOut(TextWriter.Synchronized(g.Log));
             g.Session = PlayerSession.Boot(o);
@@ -89,6 +91,8 @@ namespace PeakCoinMod.Tests
         {
             Session.Shutdown();
             new Harmony("com.github.jallaria.modname").UnpatchAll("com.github.jallaria.modname");
+            // A new process starts with the host panel closed.
+            typeof(PeakCoinMod.Host.HostUI).GetField("IsOpen", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             EngineLoop.Reset();
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
         }

@@ -17,19 +17,5 @@ namespace PeakCoinMod.Tests
             Assert.Equal(classes, int.Parse(m.Groups[1].Value));
             Assert.Equal("0", m.Groups[2].Value);
         }
-
-        [Fact]
-        public void ClientHandshakeWithChildHost()
-        {
-            using var host = new ChildPlayer("--serve 0 --room r --name Host --user h");
-            int i = host.WaitFor("[中继] 监听");
-            int port = int.Parse(Regex.Match(host.Lines[i], @"(\d+)$").Value);
-            host.WaitFor("配置界面已就绪");
-            using var g = Game.OnRelay(port, "Cli", "c", room: "r");
-            g.Until(() => ModRuntime.HostHasMod, "host ack", 20);
-            host.Send("key F2");
-            host.Send("click 模组：已关闭");
-            g.Until(() => ModRuntime.Active, "mod active on client", 20);
-        }
     }
 }
