@@ -2045,9 +2045,10 @@ namespace PeakCoinMod
             _clipOpen = false;
             _open = true;
             _tab = Mathf.Clamp(_tabBeforeClip, 0, 9);
-            ClientNet.ClaimClip(Mathf.Max(0, ClipFlow.LastWatched), delegate (bool ok, int balance, string msg)
+            int watched = Mathf.Max(0, ClipFlow.LastWatched);
+            ClientNet.ClaimClip(watched, delegate (bool ok, int balance, string msg)
             {
-                if (ok) Toast("短片奖励到账：+" + ClientConfig.Cfg.clipCoins + "（余额 " + balance + "）", 5f);
+                if (ok) Toast("短片奖励到账：+" + ClientConfig.Cfg.ClipRewardFor(watched) + "（余额 " + balance + "）", 5f);
                 else { _clipDeniedAt = Time.unscaledTime; Toast("领取失败：" + msg, 4f); }
             });
         }

@@ -598,9 +598,10 @@ namespace PeakCoinMod
                 double len = _player.length;
                 float dur = len > 0.1 ? (float)len : 600f;
                 _safetyEnd = Time.unscaledTime + dur + 20f;
-                // Replaces the request's watched seconds with the rounded clip length, so
-                // ClipFlow.ActiveSeconds and LastWatched follow the real video.
-                if (_request != null) _request.watchedSeconds = Mathf.Max(1, Mathf.RoundToInt(dur));
+                // Raises the request's watched seconds to the rounded clip length (never lowers it),
+                // so a longer video must be watched through and a shorter one still waits out the
+                // seconds asked for; ClipFlow.ActiveSeconds and LastWatched follow.
+                if (_request != null) _request.watchedSeconds = Mathf.Max(_request.watchedSeconds, Mathf.Max(1, Mathf.RoundToInt(dur)));
                 _player.Play();
             };
             _player.loopPointReached += a =>

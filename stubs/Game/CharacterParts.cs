@@ -309,10 +309,18 @@ public class CharacterItems : MonoBehaviour
     /// it in this character's hand. Throws when the name is unknown.</summary>
     public void SpawnItemInHand(string itemName)
     {
+        if (ItemCatalogue.Prefab(itemName) == null) throw new InvalidOperationException("未知物品：" + itemName);
+        RPCA_SpawnItemInHand(itemName);
+        // Another player's character: the other scenes (that player's own included) get it too.
+        if (!character.IsLocal && PhotonNetwork.InRoom && !PhotonNetwork.OfflineMode)
+            character.photonView.RPC(nameof(RPCA_SpawnItemInHand), RpcTarget.Others, itemName);
+    }
+
+    [PunRPC]
+    public void RPCA_SpawnItemInHand(string itemName)
+    {
         Item prefab = ItemCatalogue.Prefab(itemName);
-        if (prefab == null) throw new InvalidOperationException("未知物品：" + itemName);
-        Item item = UnityEngine.Object.Instantiate(prefab, character.Center, Quaternion.identity);
-        Hold(item);
+        if (prefab != null) Hold(UnityEngine.Object.Instantiate(prefab, character.Center, Quaternion.identity));
     }
 
     /// <summary>Puts item in a slot (or replaces the hand's item when full) and equips it.</summary>
