@@ -61,14 +61,7 @@ namespace PeakCoinMod.Tests
         /// <summary>This process joins a child host's room as a client; the host switches the mod on.</summary>
         internal static Game ClientOf(ChildPlayer host, int coins)
         {
-            int i = host.WaitFor("[中继] 监听");
-            int port = int.Parse(Regex.Match(host.Lines[i], @"(\d+)$").Value);
-            host.WaitFor("配置界面已就绪");
-            var g = Game.OnRelay(port, "Cli", "c", Prepare(null, coins), room: "r");
-            // The host may switch the mod on only once it has this client's hello (it acks with 168).
-            g.Until(() => ModRuntime.HostHasMod, "the host's ack", 20);
-            host.Send("key F2");
-            host.Send("click 模组：已关闭");
+            var g = host.JoinAsClient(Prepare(null, coins));
             // The host's profile push follows its first ledger entry for this client (seeded from the wallet).
             g.Until(() => g.Shows("信用分 100"), "the host's ledger for this client", 20);
             return g;
@@ -77,7 +70,7 @@ namespace PeakCoinMod.Tests
         [Fact]
         public void PickupIsCheckedByTheClientAndChargedByTheHost()
         {
-            using var host = new ChildPlayer("--serve 0 --room r --name Host --user h", Prepare(c => c.pickupCost = 3, 0));
+            using var host = ChildPlayer.ServeRoom(Prepare(c => c.pickupCost = 3, 0));
             using var g = ClientOf(host, 4);
             g.Do("run");
             g.Until(() => g.Shows("状态：局内计费中"), "the run on the client");
@@ -111,7 +104,7 @@ namespace PeakCoinMod.Tests
                 g.Do("key Escape");
                 Assert.True(GUIManager.instance.paused, key);
             }
-            using (var host = new ChildPlayer("--serve 0 --room r --name Host --user h", Prepare(null, 0)))
+            using (var host = ChildPlayer.ServeRoom(Prepare(null, 0)))
             using (var g = ClientOf(host, 0))
                 Check(g, "F1");
             using (var g = Game.Offline())

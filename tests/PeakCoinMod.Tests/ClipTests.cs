@@ -21,8 +21,8 @@ namespace PeakCoinMod.Tests
         public void ShopClipCountdownClaimPaysOnHostAndRatingIsExported()
         {
             string hostDir = CKit.Dir(c => c.clipCooldown = 0);
-            using var host = CKit.Serve(hostDir);
-            using var g = CKit.Join(host);
+            using var host = ChildPlayer.ServeRoom(hostDir);
+            using var g = host.JoinAsClient();
             g.Do("run");
             g.Do("key F1");
             CKit.Click(g, "观看短片");

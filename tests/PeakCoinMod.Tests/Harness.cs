@@ -119,6 +119,27 @@ namespace PeakCoinMod.Tests
             _p.BeginErrorReadLine();
         }
 
+        /// <summary>A host in its own process serving the relay for room "r"; returns once its panel is ready.</summary>
+        public static ChildPlayer ServeRoom(string configDir = null)
+        {
+            var host = new ChildPlayer("--serve 0 --room r --name Host --user h", configDir);
+            host.WaitFor("配置界面已就绪");
+            return host;
+        }
+
+        /// <summary>This process joins the served room as client "Cli"; the host turns the mod on.</summary>
+        public Game JoinAsClient(string configDir = null)
+        {
+            int at = WaitFor("[中继] 监听");
+            var g = Game.OnRelay(int.Parse(System.Text.RegularExpressions.Regex.Match(Lines[at], @"(\d+)$").Value), "Cli", "c", configDir, "r");
+            // The host may switch the mod on only once it has this client's hello (it acks with 168).
+            g.Until(() => PeakCoinMod.ModRuntime.HostHasMod, "the host's handshake", 20);
+            Send("key F2");
+            Send("click 模组：已关闭");
+            g.Until(() => PeakCoinMod.ModRuntime.Active && PeakCoinMod.ClientConfig.Ready, "mod on", 20);
+            return g;
+        }
+
         public string[] Lines { get { lock (_lines) return _lines.ToArray(); } }
         public void Send(string command) { _p.StandardInput.WriteLine(command); _p.StandardInput.Flush(); }
 

@@ -248,13 +248,9 @@ namespace PeakCoinMod.Tests
         [Fact]
         public void ClientPaysRanksTransfersAndReadsHistory()
         {
-            using var host = new ChildPlayer("--serve 0 --room r --name Host --user h");
-            int i = host.WaitFor("[中继] 监听");
-            int port = int.Parse(Regex.Match(host.Lines[i], @"(\d+)$").Value);
-            host.WaitFor("配置界面已就绪");
-            using var g = Game.OnRelay(port, "Cli", "c", room: "r");
-            g.Until(() => ModRuntime.HostHasMod, "host's ack");
-            foreach (string c in new[] { "key F2", "click 模组：已关闭", "click 玩家", "run" }) host.Send(c);
+            using var host = ChildPlayer.ServeRoom();
+            using var g = host.JoinAsClient();
+            foreach (string c in new[] { "click 玩家", "run" }) host.Send(c);
             g.Until(() => ClientState.InRunCharging, "mod on and a run");
             HostRow(host, g, "Cli #2", "0 币");
             host.Send("click +10 2");

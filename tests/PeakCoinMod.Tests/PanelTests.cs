@@ -52,26 +52,6 @@ namespace PeakCoinMod.Tests
             return Ready(g, coins);
         }
 
-        /// <summary>Another player program as the host, serving the relay.</summary>
-        public static ChildPlayer Serve(string hostDir = null)
-        {
-            var host = new ChildPlayer("--serve 0 --room r --name Host --user h", hostDir);
-            host.WaitFor("配置界面已就绪");
-            return host;
-        }
-
-        /// <summary>This process joins the host's room as a client; the host turns the mod on.</summary>
-        public static Game Join(ChildPlayer host, string dir = null)
-        {
-            int at = host.WaitFor("[中继] 监听");
-            var g = Game.OnRelay(int.Parse(Regex.Match(host.Lines[at], @"(\d+)$").Value), "Cli", "c", dir, "r");
-            g.Until(() => ModRuntime.HostHasMod, "the host's handshake");
-            host.Send("key F2");
-            host.Send("click 模组：已关闭");
-            g.Until(() => ModRuntime.Active && ClientConfig.Ready, "mod on");
-            return g;
-        }
-
         static Game Ready(Game g, int coins)
         {
             g.Frames(2);
@@ -299,8 +279,8 @@ namespace PeakCoinMod.Tests
         [Fact] // job 24, a client's purchase: the item reaches the buyer's own hand
         public void ClientsPurchaseLandsInItsOwnHand()
         {
-            using var host = CKit.Serve();
-            using var g = CKit.Join(host);
+            using var host = ChildPlayer.ServeRoom();
+            using var g = host.JoinAsClient();
             g.Do("run");
             host.Send("click 玩家");
             host.Send("click +10 2");
@@ -352,11 +332,11 @@ namespace PeakCoinMod.Tests
         public void BannersFromFolderAndTextsHideByPaying()
         {
             string hostDir = CKit.Dir(c => c.bannerTexts = new List<string> { "甲", "乙", "丙" });
-            using var host = CKit.Serve(hostDir);
+            using var host = ChildPlayer.ServeRoom(hostDir);
             string dir = CKit.Dir();
             CKit.Put(dir, "banners/1.png", CKit.Png(300, 100));
             CKit.Put(dir, "banners/2.gif", CKit.Gif);
-            using var g = CKit.Join(host, dir);
+            using var g = host.JoinAsClient(dir);
             g.Frames(2);
             Assert.False(g.Shows("隐藏 5 币"));   // airport: no banners
             g.Do("run", 2);
