@@ -27,7 +27,7 @@ namespace PeakCoinMod.Tests
             g.Do("key F1");
             CKit.Click(g, "观看短片");
             Assert.True(g.Shows("短片剩余 15 秒"));
-            g.Until(() => g.Shows("短片播放完毕，可以关闭窗口领取金币了。"), "the countdown (frames, so the host's acks keep up)");
+            g.Until(() => g.Shows("短片播放完毕，可以关闭窗口领取金币了。"), "the countdown", 20);
             CKit.Claim(g);
             g.Until(() => g.Shows("短片奖励到账："), "the host's payment");
             Assert.True(g.Shows("短片奖励到账：+3（余额 3）"));

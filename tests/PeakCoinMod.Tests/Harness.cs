@@ -65,15 +65,19 @@ namespace PeakCoinMod.Tests
             for (int i = 0; i < n; i++) { Session.Frame(); Thread.Sleep(1); }
         }
 
-        /// <summary>Runs frames until cond holds; fails after timeout seconds of real time.</summary>
+        /// <summary>
+        /// Runs frames in real time (30 a second, so engine time keeps pace with other players'
+        /// processes) until cond holds; fails after timeout seconds.
+        /// </summary>
         public void Until(Func<bool> cond, string what, double timeout = 10)
         {
             var sw = Stopwatch.StartNew();
-            while (!cond())
+            for (long frame = 1; !cond(); frame++)
             {
                 if (sw.Elapsed.TotalSeconds > timeout) throw new TimeoutException("timed out waiting for " + what + "\n" + Log);
                 Session.Frame();
-                Thread.Sleep(5);
+                double ahead = frame / 30.0 - sw.Elapsed.TotalSeconds;
+                if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
             }
         }
 
@@ -132,11 +136,13 @@ namespace PeakCoinMod.Tests
         {
             int at = WaitFor("[中继] 监听");
             var g = Game.OnRelay(int.Parse(System.Text.RegularExpressions.Regex.Match(Lines[at], @"(\d+)$").Value), "Cli", "c", configDir, "r");
-            // The host may switch the mod on only once it has this client's hello (it acks with 168).
-            g.Until(() => PeakCoinMod.ModRuntime.HostHasMod, "the host's handshake", 20);
+            // The host may switch the mod on only once it has this client's hello: its ack (168) or
+            // state push (169) then says that everyone has the mod.
+            g.Until(() => PeakCoinMod.ModRuntime.HostHasMod && PeakCoinMod.ModRuntime.AllPlayersHaveMod, "the host's handshake", 20);
             Send("key F2");
             Send("click 模组：已关闭");
-            g.Until(() => PeakCoinMod.ModRuntime.Active && PeakCoinMod.ClientConfig.Ready, "mod on", 20);
+            try { g.Until(() => PeakCoinMod.ModRuntime.Active && PeakCoinMod.ClientConfig.Ready, "mod on", 20); }
+            catch (TimeoutException e) { throw new TimeoutException(e.Message + "\nhost:\n" + string.Join("\n", Lines)); }
             return g;
         }
 
