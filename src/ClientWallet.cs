@@ -76,10 +76,6 @@ namespace PeakCoinMod
                 if (!File.Exists(path)) return;
                 var w = JsonConvert.DeserializeObject<WalletState>(File.ReadAllText(path));
                 if (w == null) return;
-                // 读回后做基本修正
-                w.coins = Mathf.Clamp(w.coins, -1000000, 1000000);
-                w.staminaTier = Mathf.Max(0, w.staminaTier);
-                w.clipsWatched = Mathf.Max(0, w.clipsWatched);
                 if (w.seenClips == null) w.seenClips = new List<string>();
                 if (w.seenPoolClips == null) w.seenPoolClips = new List<string>();
                 if (w.cosmetics == null) w.cosmetics = new List<string>();
@@ -105,7 +101,7 @@ namespace PeakCoinMod
             SaveNow();
         }
 
-        /// <summary>Writes wallet.json now (through a temporary file), changed or not.</summary>
+        /// <summary>Writes wallet.json now, changed or not.</summary>
         public static void SaveNow()
         {
             _lastSave = Time.unscaledTime;
@@ -113,11 +109,7 @@ namespace PeakCoinMod
             {
                 string path = FilePath;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                string tmp = path + ".tmp";
-                File.WriteAllText(tmp, JsonConvert.SerializeObject(Local, Formatting.Indented));
-                // 先写临时文件再替换，写到一半退出也不会留下残缺的钱包
-                if (File.Exists(path)) File.Replace(tmp, path, null);
-                else File.Move(tmp, path);
+                File.WriteAllText(path, JsonConvert.SerializeObject(Local, Formatting.Indented));
                 _dirty = false;
             }
             catch (Exception e)

@@ -175,18 +175,11 @@ namespace PeakCoinMod.Host
             }
         }
 
-        /// <summary>
-        /// Writes a text file through a temporary file beside it, so a crash mid-write leaves the
-        /// old file whole. Creates the folder when needed. Shared with HostStore.
-        /// </summary>
+        /// <summary>Writes a text file, creating its folder when needed. Shared with HostStore.</summary>
         internal static void WriteText(string path, string text)
         {
-            string dir = Path.GetDirectoryName(path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            string tmp = path + ".tmp";
-            File.WriteAllText(tmp, text, new System.Text.UTF8Encoding(false));
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
     }
 }

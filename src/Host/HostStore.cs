@@ -50,11 +50,7 @@ namespace PeakCoinMod.Host
             get { return Path.Combine(Path.GetDirectoryName(HostPlugin.ConfigPath) ?? "", "players.json"); }
         }
 
-        /// <summary>
-        /// Reads players.json (a missing file means no players yet). A file that cannot be parsed
-        /// is copied to players.json.bad before the store starts empty, so the next save does not
-        /// lose it.
-        /// </summary>
+        /// <summary>Reads players.json (a missing file means no players yet).</summary>
         public static void Load()
         {
             Records.Clear();
@@ -79,8 +75,7 @@ namespace PeakCoinMod.Host
             }
             catch (Exception e)
             {
-                Log("[主机端] 读取 players.json 失败，已备份为 players.json.bad: " + e.Message, true);
-                try { File.Copy(path, path + ".bad", true); } catch { }
+                Log("[主机端] 读取 players.json 失败: " + e.Message, true);
             }
         }
 
@@ -144,9 +139,7 @@ namespace PeakCoinMod.Host
         public static void Tick()
         {
             if (!_dirty) return;
-            float now = Time.unscaledTime;
-            if (now < _lastSave) _lastSave = now; // 时间被重置（如测试）时重新计时
-            if (now - _lastSave < SaveInterval) return;
+            if (Time.unscaledTime - _lastSave < SaveInterval) return;
             SaveNow();
         }
 
