@@ -72,7 +72,6 @@ namespace PeakCoinMod
                                 sb += len;
                             }
                         }
-                        pos = sb;
                         SkipSubBlocks(data, ref pos);
                     }
                     else SkipSubBlocks(data, ref pos);
@@ -97,7 +96,8 @@ namespace PeakCoinMod
                         tpos += len + 1;
                     }
                     byte[] compressed = new byte[aLen];
-                    Array.Copy(data, aStart + 1, compressed, 0, Mathf.Min(aLen, data.Length - aStart - 1));
+                    for (int s = aStart, o = 0; s < data.Length && data[s] != 0; o += data[s], s += data[s] + 1)
+                        Array.Copy(data, s + 1, compressed, o, Mathf.Min(data[s], data.Length - s - 1));
                     pos = aStart;
                     SkipSubBlocks(data, ref pos);
 

@@ -5,7 +5,7 @@
 //     item prefabs (ItemCatalogue.Register), creates the systems (RunManager with scene ViewID 900,
 //     MountainProgressHandler, PassportManager, EmoteWheel, GUIManager, CursorHandler,
 //     MainCameraMovement), the world objects (Campfire, Luggage 910, LuggageCursed 911,
-//     RespawnChest 912, Peak.ScoutStatue) and loose world items with scene ViewIDs 1..50 (ten of
+//     RespawnChest 912, Peak.ScoutStatue) and loose world items with scene ViewIDs 1..70 (ten of
 //     each catalogue name), then the characters (SyncCharacters). Every process builds the same ids.
 //   GameWorld.SyncCharacters(): local character for PhotonNetwork.LocalPlayer, a proxy for every
 //     other player in PhotonNetwork.PlayerList, and removes characters of players who left; call it
@@ -14,36 +14,13 @@
 //   GameWorld.Chest(string kind): "cursed", "respawn", anything else the ordinary chest.
 //   GameWorld.Describe(): one line about the local character and the run (for `where`).
 //
-// Each player action, as the game does it (c = Character.localCharacter):
-//   run            RunManager.Instance.StartRun()
-//   airport        RunManager.Instance.GoToAirport()
-//   jump           c.refs.movement.TryToJump()
-//   sprint         c.refs.movement.HoldSprint(seconds)          (sprints from the next frame on)
-//   climb          c.refs.climbing.TryStartClimb()
-//   rope / vine    c.refs.ropeHandling.TryGrabRope() / c.refs.vineClimbing.TryGrabVine()
-//   reach          c.refs.grabbing.StartReaching()
-//   carry          c.refs.carrying.TryCarry(null)
-//   rescue         RescueHook.Find(PhotonNetwork.LocalPlayer.ActorNumber).Fire(null)
-//   ping           c.refs.pinger.DoPing()
-//   emote          EmoteWheel.Instance.Choose()
-//   pickup NAME    Item.FindLoose(NAME)?.Interact(c)
-//   use            c.refs.items.currentItem?.StartUsePrimary()
-//   cook           GameWorld.Campfire.Interact_CastFinished(c)
-//   chest [k]      GameWorld.Chest(k).Interact_CastFinished(c)
-//   statue         GameWorld.Statue.Interact_CastFinished(c)
-//   hurt T A       c.refs.afflictions.AddStatus(GameWorld.ParseStatus(T), A)   (ParseStatus: null if unknown)
-//   cosmetic T N   PassportManager.Instance.SetOption(CustomizationOption.Get(T, N), 0)
-//   setting        SettingsHandler.Instance.SaveSetting(SettingsHandler.Instance.settings[0])
-//   segment N      MountainProgressHandler.Instance.SetSegmentComplete(N)
-//   gotosegment N  MountainProgressHandler.Instance.JumpToSegment(N)
-//   die / revive   c.Die() / c.Revive()
-//   spectate A     MainCameraMovement.Spectate(Character.Find(A))
-//   walk M         c.refs.movement.Walk(M)                      (over about a second of frames)
-//   board          RunManager.Instance.Board()
-//   where          GameWorld.Describe()
+//   GameWorld.Act(words, log): the game's input handling for one player action (run, airport, jump
+//     … board, as the player program's usage line lists them); false when the words name none.
+//     Run from here, the actions reach the game's methods from the game's own assembly.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
@@ -163,6 +140,60 @@ public static class GameWorld
         if (MainCameraMovement.specCharacter != null) sb.Append(" · 观战 ").Append(MainCameraMovement.specCharacter.characterName);
         return sb.ToString();
     }
+
+    /// <summary>Carries out a player's game action from its words (w[0] the action, rest what follows it).</summary>
+    public static bool Act(string[] w, string rest, TextWriter log)
+    {
+        Character c = Character.localCharacter;
+        switch (w[0])
+        {
+            case "run": RunManager.Instance.StartRun(); return true;
+            case "airport": RunManager.Instance.GoToAirport(); return true;
+            case "jump": c.refs.movement.TryToJump(); return true;
+            case "sprint": c.refs.movement.HoldSprint(w.Length > 1 ? (float)Num(w, 1) : 2f); return true;
+            case "climb": c.refs.climbing.TryStartClimb(); return true;
+            case "rope": c.refs.ropeHandling.TryGrabRope(); return true;
+            case "vine": c.refs.vineClimbing.TryGrabVine(); return true;
+            case "reach": c.refs.grabbing.StartReaching(); return true;
+            case "carry": c.refs.carrying.TryCarry(null); return true;
+            case "rescue": RescueHook.Find(PhotonNetwork.LocalPlayer.ActorNumber).Fire(null); return true;
+            case "ping": c.refs.pinger.DoPing(); return true;
+            case "emote": EmoteWheel.Instance.Choose(); return true;
+            case "pickup":
+                Item loose = Item.FindLoose(rest);
+                if (loose == null) log.WriteLine("[玩家] 附近没有 " + rest);
+                else loose.Interact(c);
+                return true;
+            case "use":
+                if (c.refs.items.currentItem == null) log.WriteLine("[玩家] 手里没有物品");
+                else c.refs.items.currentItem.StartUsePrimary();
+                return true;
+            case "cook": Campfire.Interact_CastFinished(c); return true;
+            case "chest": Chest(w.Length > 1 ? w[1] : "").Interact_CastFinished(c); return true;
+            case "statue": Statue.Interact_CastFinished(c); return true;
+            case "hurt":
+                var status = ParseStatus(w[1]);
+                if (status == null) { log.WriteLine("[玩家] 未知状态 " + w[1]); return true; }
+                c.refs.afflictions.AddStatus(status.Value, (float)Num(w, 2));
+                return true;
+            case "cosmetic":
+                var option = CustomizationOption.Get(w[1], w[2]);
+                if (option == null) { log.WriteLine("[玩家] 未知外观类型 " + w[1]); return true; }
+                PassportManager.Instance.SetOption(option, 0);
+                return true;
+            case "setting": SettingsHandler.Instance.SaveSetting(SettingsHandler.Instance.settings[0]); return true;
+            case "segment": MountainProgressHandler.Instance.SetSegmentComplete((int)Num(w, 1)); return true;
+            case "gotosegment": MountainProgressHandler.Instance.JumpToSegment((int)Num(w, 1)); return true;
+            case "die": c.Die(); return true;
+            case "revive": c.Revive(); return true;
+            case "spectate": MainCameraMovement.Spectate(Character.Find((int)Num(w, 1))); return true;
+            case "walk": c.refs.movement.Walk((float)Num(w, 1)); return true;
+            case "board": RunManager.Instance.Board(); return true;
+        }
+        return false;
+    }
+
+    private static double Num(string[] w, int i) => double.Parse(w[i], CultureInfo.InvariantCulture);
 
     private static string F(float v) { return v.ToString("0.##", CultureInfo.InvariantCulture); }
 }

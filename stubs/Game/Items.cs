@@ -2,8 +2,8 @@
 // prefabs the game keeps under Resources "0_Items".
 //
 // Stand-in-only helpers for the player program:
-//   ItemCatalogue.Register(): creates the prefabs (Apple, Bandage, Rope, Lantern, Compass) and
-//     registers each with Resources.Register("0_Items", gameObject); safe to call again.
+//   ItemCatalogue.Register(): creates the prefabs (Apple, Bandage, Rope, Lantern, Compass, Mushroom,
+//     Flare) and registers each with Resources.Register("0_Items", gameObject); safe to call again.
 //   ItemCatalogue.Names: the prefab names; ItemCatalogue.Prefab(name): the prefab's Item or null.
 //   Item.FindLoose(string name): the world item of that name nobody holds (lowest view id), or null.
 //   Item.All: every live item that is not a prefab.
@@ -130,8 +130,8 @@ public static class ItemCatalogue
 {
     private static readonly Dictionary<string, Item> Prefabs = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
 
-    public static readonly string[] Names = { "Apple", "Bandage", "Rope", "Lantern", "Compass" };
-    private static readonly Rarity[] Rarities = { Rarity.Common, Rarity.Common, Rarity.Uncommon, Rarity.Rare, Rarity.Epic };
+    public static readonly string[] Names = { "Apple", "Bandage", "Rope", "Lantern", "Compass", "Mushroom", "Flare" };
+    private static readonly Rarity[] Rarities = { Rarity.Common, Rarity.Common, Rarity.Uncommon, Rarity.Rare, Rarity.Epic, Rarity.Common, Rarity.Uncommon };
 
     public static void Register()
     {

@@ -239,17 +239,28 @@ namespace PeakCoinMod.Tests
             Assert.False(g.Shows("惩罚 -1"));
         }
 
-        [Fact]
+        [Fact] // issue 13: the game's own actions go out under the block
         public void OtherModRpcsAreBlockedAndRpcPricesCharged()
         {
-            using var g = HostGame(c =>
+            string dir = Prepare(c =>
             {
                 c.blockOtherModRpcs = true; c.reachCost = 0;
                 c.rpcPrices = new System.Collections.Generic.Dictionary<string, int> { ["RPCA_StartReaching"] = 3, ["RPCA_Die"] = 1 };
-            }, 5);
+            }, 0);
+            using var g = CKit.RelayHost(out var peers, dir: dir, coins: 7);
+            g.Do("click 关闭 [F1]");
             // Sent by the player program's own assembly: another mod's RPC, blocked and not charged.
             g.Do("rpc RPCA_Die");
+            g.Do("rpc RPCA_PlayEmote", 3);
             Assert.Contains("存活", Where(g));
+            Assert.False(peers[0].TryTakeRpc("RPCA_PlayEmote", out _, out _, 300));
+            Assert.Equal(7, Coins(g));
+            // The game's own actions: the emote reaches the other player and the apple the hand, each at its price.
+            g.Do("emote");
+            Assert.True(peers[0].TryTakeRpc("RPCA_PlayEmote", out _, out _, 2000));
+            Assert.Equal(6, Coins(g));
+            g.Do("pickup Apple");
+            g.Until(() => Where(g).Contains("手持 Apple"), "the apple in hand");
             Assert.Equal(5, Coins(g));
             // The game's own RPCs go out and pay their price, or are refused when unaffordable.
             g.Do("reach");

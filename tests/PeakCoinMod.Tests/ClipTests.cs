@@ -94,6 +94,47 @@ namespace PeakCoinMod.Tests
             Assert.Equal(3, CKit.Coins);
         }
 
+        [Fact] // issue 12: a looping GIF whose LZW data spans several sub-blocks, as a banner and as a GIF clip
+        public void LoopingGifOverSeveralSubBlocksLoadsWithItsColours()
+        {
+            var pal = new[] { new Color32(255, 0, 0, 255), new Color32(0, 255, 0, 255), new Color32(0, 0, 255, 255), new Color32(255, 255, 255, 255) };
+            Func<int, int, int> index = (x, y) => (x / 8 + y / 8 * 3) % 4;
+            string dir = CKit.Dir();
+            CKit.Put(dir, "banners/a.png", CKit.Png(300, 100));
+            CKit.Put(dir, "banners/b.gif", LoopingGif(pal, index));
+            CKit.Put(dir, "clips/g.gif", LoopingGif(pal, index));
+            using var g = CKit.Host(dir);
+            Assert.Contains("[客户端] 已加载 2 张横幅", g.Log.ToString());
+            // Texture rows run bottom-up.
+            var want = Enumerable.Range(0, 32 * 32).Select(i => pal[index(i % 32, 31 - i / 32)]).ToArray();
+            Assert.Equal(want, BannerArt.Get(1).GetPixels32());
+
+            Assert.True(ClipFlow.Select("gif"));
+            CKit.Click(g, "观看短片");
+            var gif = Assert.IsType<GifClipProvider>(ClipFlow.Active);
+            Assert.Equal(want, ((Texture2D)gif.Texture).GetPixels32());
+        }
+
+        /// <summary>
+        /// A 32×32 GIF89a with a four-colour table, the NETSCAPE2.0 looping block and one frame whose
+        /// LZW codes (a clear code before every two pixels, so codes stay 3 bits) fill three sub-blocks.
+        /// </summary>
+        static byte[] LoopingGif(Color32[] pal, Func<int, int, int> index)
+        {
+            var o = new List<byte>(Encoding.ASCII.GetBytes("GIF89a")) { 32, 0, 32, 0, 0x81, 0, 0 };
+            foreach (var c in pal) o.AddRange(new[] { c.r, c.g, c.b });
+            o.AddRange(new byte[] { 0x21, 0xFF, 11 }.Concat(Encoding.ASCII.GetBytes("NETSCAPE2.0")).Concat(new byte[] { 3, 1, 0, 0, 0 }));
+            o.AddRange(new byte[] { 0x21, 0xF9, 4, 0, 10, 0, 0, 0, 0x2C, 0, 0, 0, 0, 32, 0, 32, 0, 0, 2 });
+            var codes = new List<int>();
+            for (int p = 0; p < 32 * 32; p++) { if (p % 2 == 0) codes.Add(4); codes.Add(index(p % 32, p / 32)); }
+            codes.Add(5);
+            var lzw = new byte[(codes.Count * 3 + 7) / 8];
+            for (int i = 0; i < codes.Count * 3; i++) lzw[i >> 3] |= (byte)(((codes[i / 3] >> (i % 3)) & 1) << (i & 7));
+            for (int s = 0; s < lzw.Length; s += 255) { o.Add((byte)Math.Min(255, lzw.Length - s)); o.AddRange(lzw.Skip(s).Take(255)); }
+            o.AddRange(new byte[] { 0, 0x3B });
+            return o.ToArray();
+        }
+
         [Fact] // issue 7: the 外放 switch relays the clip's sound (event 171) both ways
         public void ExternalAudioRelaysTapSamplesAndPlaysReceivedPackets()
         {

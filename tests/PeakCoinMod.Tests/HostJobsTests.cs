@@ -183,6 +183,7 @@ namespace PeakCoinMod.Tests
             {
                 c.lotteryPrizes = new() { new PrizeEntry { kind = "coins", value = 7, weight = 1 } };
                 c.codes.Add(new RedeemCode { code = "GIFT", coins = 10, uses = 1 });
+                c.shopItems.Add(new ShopItem { id = "stone", name = "石头", item = "Stone", price = 3 });
             });
             using var g = HostPeer.Host(dir);
             using var p = new HostPeer(g, "c").Join(3);
@@ -194,7 +195,7 @@ namespace PeakCoinMod.Tests
             g.Until(() => g.Shows("金币 4"), "host's HUD after the transfer");
             Assert.Equal((false, "余额不足"), ((bool)(r = p.Ask(150, 151, 1, 12))[1], (string)r[3]));
             Assert.Equal((false, "参数无效"), ((bool)(r = p.Ask(150, 151, p.Actor, 1))[1], (string)r[3]));
-            r = p.Ask(163, 164, "mushroom");
+            r = p.Ask(163, 164, "stone");
             Assert.False((bool)r[1]);
             Assert.Equal(11, (int)r[2]);
             Assert.StartsWith("生成失败，已退款", (string)r[3]);

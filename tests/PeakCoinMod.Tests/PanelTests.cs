@@ -251,15 +251,15 @@ namespace PeakCoinMod.Tests
             string dir = CKit.Dir(c => c.shopItems = new List<ShopItem>
             {
                 new ShopItem { id = "b", name = "绷带", item = "Bandage", price = 4 },
-                new ShopItem { id = "f", name = "信号棒", item = "Flare", price = 3 },
-                new ShopItem { id = "m", name = "蘑菇", item = "Mushroom", price = 2 },
+                new ShopItem { id = "f", name = "木箱", item = "Crate", price = 3 },
+                new ShopItem { id = "m", name = "石头", item = "Stone", price = 2 },
             });
             using var g = CKit.Host(dir, 20);
             // A prefab the room can instantiate but the hand cannot hold.
-            var flare = new GameObject("Flare");
-            flare.AddComponent<PhotonView>();
-            flare.AddComponent<Item>();
-            Resources.Register("0_Items", flare);
+            var crate = new GameObject("Crate");
+            crate.AddComponent<PhotonView>();
+            crate.AddComponent<Item>();
+            Resources.Register("0_Items", crate);
             Character c = Character.localCharacter;
 
             CKit.Click(g, "道具");
@@ -267,7 +267,7 @@ namespace PeakCoinMod.Tests
             Assert.Equal("Bandage", c.refs.items.currentItem.name);
             Assert.Equal(16, CKit.Coins);
             CKit.Click(g, "购买 2");
-            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Item>(), i => i.name == "Flare" && i.gameObject != flare
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Item>(), i => i.name == "Crate" && i.gameObject != crate
                 && Vector3.Distance(i.transform.position, c.Center + Vector3.up * 0.8f) < 0.01f);
             Assert.Equal(13, CKit.Coins);
             CKit.Click(g, "购买 3");
