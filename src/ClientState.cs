@@ -59,24 +59,15 @@ namespace PeakCoinMod
 
         /// <summary>
         /// A run is on: the run manager has a run id and the local character is not in the
-        /// airport. The id is read the way RunSession.Poll reads it, but without Poll, so asking
-        /// never moves RunSession's change frame that HostAuthority waits on.
+        /// airport. The id is read directly rather than through RunSession.Poll, so asking never
+        /// moves RunSession's change frame that HostAuthority waits on.
         /// </summary>
         public static bool InRun
         {
             get
             {
-                string id = "";
-                try
-                {
-                    if (RunManager.Instance != null)
-                    {
-                        Guid g = RunManager.Instance.RunId;
-                        id = g == Guid.Empty ? "" : g.ToString();
-                    }
-                }
-                catch { id = ""; }
-                return !string.IsNullOrEmpty(id) && !InAirport;
+                try { return RunManager.Instance != null && RunManager.Instance.RunId != Guid.Empty && !InAirport; }
+                catch { return false; }
             }
         }
 

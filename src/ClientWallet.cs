@@ -107,9 +107,7 @@ namespace PeakCoinMod
             _lastSave = Time.unscaledTime;
             try
             {
-                string path = FilePath;
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, JsonConvert.SerializeObject(Local, Formatting.Indented));
+                Host.HostPlugin.WriteText(FilePath, JsonConvert.SerializeObject(Local, Formatting.Indented));
                 _dirty = false;
             }
             catch (Exception e)

@@ -1,6 +1,6 @@
 /*
  * One reward clip as ClipFlow.Show builds it and hands it to a provider's Begin. The provider
- * reads the placement and the timing fields; a video provider may replace watchedSeconds with the
+ * reads the placement and the timing fields; a video provider may raise watchedSeconds to the
  * clip's real length once it is prepared. ClipFlow.Complete reads watchedSeconds for LastWatched
  * and invokes onFinished once with whether the clip was watched to the end.
  */
@@ -17,7 +17,7 @@ namespace PeakCoinMod
         public string placement = "";
         /// <summary>Coins the caller expects to pay for this clip (informational for providers).</summary>
         public int rewardCoins;
-        /// <summary>Seconds the clip lasts; the video provider overwrites it with the rounded clip length.</summary>
+        /// <summary>Seconds the clip lasts; the video provider raises it to the rounded clip length when that is longer.</summary>
         public int watchedSeconds;
         /// <summary>Seconds of activity the provider may require (0 = none).</summary>
         public int minActiveSeconds;

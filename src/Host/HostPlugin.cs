@@ -175,7 +175,7 @@ namespace PeakCoinMod.Host
             }
         }
 
-        /// <summary>Writes a text file, creating its folder when needed. Shared with HostStore.</summary>
+        /// <summary>Writes a text file, creating its folder when needed. Shared with HostStore and ClientWallet.</summary>
         internal static void WriteText(string path, string text)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
