@@ -27,7 +27,11 @@ namespace PeakCoinMod
         /// </summary>
         static bool _tried;
         public static void Reset(string folder) {
-            for (int i = 0; i < 3; i++) { Statics[i] = null; Gifs[i] = null; GifClock[i] = 0f; GifFrame[i] = 0; }
+            for (int i = 0; i < 3; i++) {
+                // 旧贴图先销毁，重载不留下不再使用的贴图。
+                if (Statics[i] != null) UnityEngine.Object.Destroy(Statics[i]);
+                if (Gifs[i] != null && Gifs[i].Frames != null) foreach (var f in Gifs[i].Frames) UnityEngine.Object.Destroy(f);
+                Statics[i] = null; Gifs[i] = null; GifClock[i] = 0f; GifFrame[i] = 0; }
             _tried = false;
             TryLoad(folder);
         }

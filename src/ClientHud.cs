@@ -500,6 +500,8 @@ namespace PeakCoinMod
                 catch { _font = null; }
             }
 
+            // 缩放变化时重建：先销毁上一组贴图。
+            foreach (Texture2D old in new[] { _texPanel, _texBtn, _texHover, _texActive, _texDim, _texAccent }) if (old != null) Destroy(old);
             _texPanel = MakeTex(new Color(0.06f, 0.07f, 0.10f, 0.96f));
             _texBtn = MakeTex(new Color(0.16f, 0.19f, 0.26f, 1f));
             _texHover = MakeTex(new Color(0.24f, 0.30f, 0.42f, 1f));

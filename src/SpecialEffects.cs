@@ -35,8 +35,11 @@ namespace PeakCoinMod
             }
 
             _flyBody = body;
-            _flyGravity = body.useGravity;
-            _flyInvincible = GetInvincible(c.data);
+            if (_flyUntil < 0f)   // 已在飞行：保留起飞前的重力与无敌状态
+            {
+                _flyGravity = body.useGravity;
+                _flyInvincible = GetInvincible(c.data);
+            }
             SetInvincible(c.data, true);
             _flyUntil = Time.unscaledTime + Mathf.Max(1f, seconds);
             ClientHud.Toast("飞行 " + Mathf.RoundToInt(seconds) + " 秒。", 3f);

@@ -809,7 +809,7 @@ namespace PeakCoinMod.Host
                 return;
             }
             p.coins -= cfg.lotteryCost;
-            var rng = new System.Random(Environment.TickCount * 31 + sender * 17 + tok.GetHashCode());
+            var rng = new System.Random(Environment.TickCount * 31 + sender * 17 + (tok ?? "").GetHashCode());
             var prize = cfg.RollPrize(rng);
             string msg;
             if (prize == null)
@@ -1678,6 +1678,7 @@ namespace PeakCoinMod.Host
             var p = Get(actor);
             int max = Mathf.Max(1, cfg.quotaMax);
             if (p.quota >= 0 && p.quota >= max) { message = "观看次数已满（" + max + "）"; return false; }
+            if (string.IsNullOrEmpty(clipId)) { message = "没有通过房主分配该短片"; return false; }
 
             if (!string.IsNullOrEmpty(clipId))
             {

@@ -229,7 +229,8 @@ namespace PeakCoinMod.Host
                 try { _font = Font.CreateDynamicFontFromOSFont(new[] { "Microsoft YaHei UI", "Microsoft YaHei", "SimHei", "Arial" }, Mathf.RoundToInt(20 * scale)); }
                 catch { _font = null; }
             }
-            // All seven textures are recreated on each rebuild.
+            // All seven textures are recreated on each rebuild, and the previous ones destroyed.
+            foreach (var old in new[] { _texPanel, _texBtn, _texHover, _texActive, _texDim, _texAccent, _texRow }) if (old != null) Destroy(old);
             _texPanel = MakeTex(new Color(0.06f, 0.07f, 0.10f, 0.97f));
             _texBtn = MakeTex(new Color(0.16f, 0.19f, 0.26f, 1f));
             _texHover = MakeTex(new Color(0.24f, 0.30f, 0.42f, 1f));
@@ -611,7 +612,7 @@ namespace PeakCoinMod.Host
                         GUILayout.Label(Mathf.Max(1, entry.weight).ToString(), _center, GUILayout.Width(Px(58)));
                         if (GUILayout.Button("+", _btn, GUILayout.Width(Px(26)))) { entry.weight = Mathf.Min(999, entry.weight + 1); AutoSave(); }
                         if (GUILayout.Button("+10", _btn, GUILayout.Width(Px(44)))) { entry.weight = Mathf.Min(999, entry.weight + 10); AutoSave(); }
-                        if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { pool.clips.RemoveAt(i); AutoSave(); break; }
+                        if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { pool.clips.RemoveAt(i); AutoSave(); GUILayout.EndHorizontal(); break; }
                         GUILayout.EndHorizontal();
                     }
                     GUILayout.EndScrollView();
@@ -715,7 +716,7 @@ namespace PeakCoinMod.Host
                 if (GUILayout.Button("-", _btn, GUILayout.Width(Px(28)))) { p.weight = Mathf.Max(1, p.weight - 1); AutoSave(); }
                 GUILayout.Label(p.weight.ToString(), _center, GUILayout.Width(Px(40)));
                 if (GUILayout.Button("+", _btn, GUILayout.Width(Px(28)))) { p.weight++; AutoSave(); }
-                if (GUILayout.Button("删除", _btn, GUILayout.Width(Px(60)))) { s.lotteryPrizes.RemoveAt(i); AutoSave(); break; }
+                if (GUILayout.Button("删除", _btn, GUILayout.Width(Px(60)))) { s.lotteryPrizes.RemoveAt(i); AutoSave(); GUILayout.EndHorizontal(); break; }
                 GUILayout.EndHorizontal();
             }
             // A new prize defaults to +1 coin with weight 10.
@@ -744,9 +745,9 @@ namespace PeakCoinMod.Host
             }
             if (GUILayout.Button("添加商品", _btn, GUILayout.Width(Px(120))))
             {
-                // Manual items default to the Mushroom prefab at price 5. The id uses the list
-                // count plus one.
-                s.shopItems.Add(new ShopItem { id = "item_" + (s.shopItems.Count + 1), name = "新商品", item = "Mushroom", price = 5 });
+                // Manual items default to the Mushroom prefab at price 5. The id takes the current
+                // tick count, so an add after a delete never repeats an existing id.
+                s.shopItems.Add(new ShopItem { id = "item_" + DateTime.Now.Ticks, name = "新商品", item = "Mushroom", price = 5 });
                 AutoSave();
             }
             GUILayout.EndHorizontal();
@@ -772,7 +773,7 @@ namespace PeakCoinMod.Host
                 // Listing or unlisting an item commits through AutoSave.
                 bool en = GUILayout.Toggle(it.enabled, it.enabled ? "上架" : "下架", _label, GUILayout.Width(Px(70)));
                 if (en != it.enabled) { it.enabled = en; AutoSave(); }
-                if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { s.shopItems.RemoveAt(i); AutoSave(); break; }
+                if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { s.shopItems.RemoveAt(i); AutoSave(); GUILayout.EndHorizontal(); break; }
                 GUILayout.EndHorizontal();
             }
         }
@@ -986,7 +987,7 @@ namespace PeakCoinMod.Host
                 if (GUILayout.Button("+", _btn, GUILayout.Width(Px(24)))) { q.coins++; AutoSave(); }
                 bool qOn = GUILayout.Toggle(q.enabled, q.enabled ? "启用" : "停用", _label, GUILayout.Width(Px(70)));
                 if (qOn != q.enabled) { q.enabled = qOn; AutoSave(); }
-                if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { s.quests.RemoveAt(i); AutoSave(); break; }
+                if (GUILayout.Button("删", _btn, GUILayout.Width(Px(40)))) { s.quests.RemoveAt(i); AutoSave(); GUILayout.EndHorizontal(); break; }
                 GUILayout.EndHorizontal();
 
                 GUILayout.BeginHorizontal();
@@ -1003,9 +1004,9 @@ namespace PeakCoinMod.Host
             GUILayout.Space(Px(8));
             if (GUILayout.Button("添加任务", _btn, GUILayout.Width(Px(120))))
             {
-                // The new quest's id and number come from the current count plus one. Defaults are
-                // a 15-second clip quest worth 3 coins, with idleSeconds 10.
-                s.quests.Add(new QuestEntry { id = "quest_" + (s.quests.Count + 1), name = "新任务 " + (s.quests.Count + 1), kind = "clip", seconds = 15, coins = 3, idleSeconds = 10 });
+                // The new quest's id takes the current tick count and its number the count plus one.
+                // Defaults are a 15-second clip quest worth 3 coins, with idleSeconds 10.
+                s.quests.Add(new QuestEntry { id = "quest_" + DateTime.Now.Ticks, name = "新任务 " + (s.quests.Count + 1), kind = "clip", seconds = 15, coins = 3, idleSeconds = 10 });
                 AutoSave();
             }
         }

@@ -223,6 +223,7 @@ namespace PeakCoinMod.Tests
             Assert.Equal("观看次数 +1（1 / 2）", p.Ask(158, 159, "x")[3]);
             Assert.Equal(1, (int)p.Last()[3]);
             Assert.Equal("没有通过房主分配该短片", p.Ask(158, 159, "x")[3]);
+            Assert.Equal("没有通过房主分配该短片", p.Ask(158, 159, "")[3]);
             Assert.Equal("观看时长校验失败", p.Ask(153, 154, "q", first, 10)[3]);
             g.Frames(300);
             Assert.Equal("短片不属于该任务池", p.Ask(153, 154, "q", "x", 10)[3]);

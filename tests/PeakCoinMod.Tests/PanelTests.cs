@@ -309,6 +309,7 @@ namespace PeakCoinMod.Tests
             CKit.Click(g, "飞行 5 秒");
             Assert.False(body.useGravity);
             Assert.True(c.data.isInvincible);
+            CKit.Click(g, "飞行 5 秒"); // again while flying: what it lands back to stays
             CKit.Skip(g, 6);
             Assert.True(body.useGravity);
             Assert.False(c.data.isInvincible);
@@ -317,7 +318,7 @@ namespace PeakCoinMod.Tests
             c.data.currentStamina = 0f;
             g.Frames(2);
             Assert.Equal(c.GetMaxStamina(), c.data.currentStamina);
-            Assert.Equal(15, CKit.Coins);
+            Assert.Equal(10, CKit.Coins);
 
             g.Do("type 1 Apple");
             CKit.Click(g, "生成");
@@ -325,7 +326,7 @@ namespace PeakCoinMod.Tests
             g.Do("type 1 Nothing");
             CKit.Click(g, "生成");
             Assert.True(g.Shows("生成失败"));
-            Assert.Equal(10, CKit.Coins);
+            Assert.Equal(5, CKit.Coins);
         }
 
         [Fact] // job 27

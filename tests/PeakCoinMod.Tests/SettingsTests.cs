@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using PeakCoinMod.Host;
 using Photon.Realtime;
 using Xunit;
@@ -90,6 +91,18 @@ namespace PeakCoinMod.Tests
                 g.Until(() => Saved(dir).quests[0].name == "新名字", "text field saved");
                 g.Do("click 启用 2"); // the quest's own 启用 toggle (the first is the mod switch)
                 g.Until(() => !Saved(dir).quests[0].enabled, "quest toggle saved");
+                // an add after a delete gets an id of its own (quests, then shop items)
+                g.Do("click 添加任务", 2);
+                g.Do("click 删 2", 2);
+                g.Do("click 添加任务", 2);
+                g.Until(() => Saved(dir).quests.Count == 3, "quests saved");
+                Assert.Equal(3, Saved(dir).quests.Select(q => q.id).Distinct().Count());
+                g.Do("click 玩法");
+                g.Do("click 添加商品", 2);
+                g.Do("click 删 7", 2); // the prizes' five 删除 come first; the 7th is a listed shop item
+                g.Do("click 添加商品", 2);
+                g.Until(() => Saved(dir).shopItems.Count == 6, "shop items saved");
+                Assert.Equal(6, Saved(dir).shopItems.Select(i => i.id).Distinct().Count());
             }
             using var again = Game.Offline(dir);
             again.Do("key F2");
