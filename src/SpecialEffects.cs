@@ -35,7 +35,7 @@ namespace PeakCoinMod
             }
 
             _flyBody = body;
-            if (_flyUntil < 0f)   // 已在飞行：保留起飞前的重力与无敌状态
+            if (_flyUntil < 0f)   // 只在起飞时记下重力与无敌状态；飞行中再次使用不覆盖
             {
                 _flyGravity = body.useGravity;
                 _flyInvincible = GetInvincible(c.data);
