@@ -1678,7 +1678,6 @@ namespace PeakCoinMod.Host
             var p = Get(actor);
             int max = Mathf.Max(1, cfg.quotaMax);
             if (p.quota >= 0 && p.quota >= max) { message = "观看次数已满（" + max + "）"; return false; }
-            if (string.IsNullOrEmpty(clipId)) { message = "没有通过房主分配该短片"; return false; }
 
             if (!string.IsNullOrEmpty(clipId))
             {
@@ -1695,6 +1694,7 @@ namespace PeakCoinMod.Host
                 string key = (string.IsNullOrEmpty(cfg.quotaRefillPool) ? "pool_net" : cfg.quotaRefillPool) + "|" + clipId;
                 if (p.seenClips.Add(key)) HostStore.NoteSeen(p.userId, key);
             }
+            else { message = "没有通过房主分配该短片"; return false; }
 
             p.quota = Mathf.Min(max, Mathf.Max(0, p.quota) + 1);
             message = "观看次数 +1（" + p.quota + " / " + max + "）";
