@@ -212,7 +212,7 @@ namespace PeakCoinMod
         /// </summary>
         public static void RequestConfig()
         {
-            Send(130, 3, -1);
+            Send(Protocol.CfgRequest, Protocol.Version, -1);
         }
 
         /// <summary>
@@ -227,7 +227,7 @@ namespace PeakCoinMod
             if (now - _lastHello > (ModRuntime.HostHasMod ? 10f : 3f))
             {
                 _lastHello = now;
-                Send(167, new object[] { ModContext.Version }, -1);
+                Send(Protocol.Hello, new object[] { ModContext.Version }, -1);
             }
             // Events 168 and 169 refresh _lastAck. Going 15 seconds without either, while the host
             // is known to have the add-on, counts as losing it. Example: last ack at t=200, so the
@@ -258,7 +258,7 @@ namespace PeakCoinMod
             // The payload is positional: user id or empty string, coins, stamina tier, flags, x,
             // y, z, seen pool clip keys, then the pools fingerprint (computed from null when no
             // config is loaded).
-            Send(142, new object[]
+            Send(Protocol.Report, new object[]
             {
                 PhotonNetwork.LocalPlayer == null
                     ? ""
@@ -302,7 +302,7 @@ namespace PeakCoinMod
             _spendDirty = false;
             // Sends the cumulative totals under the session id; they stay in place for the next
             // send.
-            Send(132, new object[] { _spendSession, _totalActive, _totalPassive }, -1);
+            Send(Protocol.Spend, new object[] { _spendSession, _totalActive, _totalPassive }, -1);
         }
 
         /// <summary>
@@ -327,7 +327,7 @@ namespace PeakCoinMod
             // Registered before sending. Init and a room change clear Pending, so replies that
             // arrive after either find no callback.
             Pending[id] = cb;
-            Send(134, new object[] { id, watchedSeconds }, -1);
+            Send(Protocol.ClipClaim, new object[] { id, watchedSeconds }, -1);
         }
 
         /// <summary>
@@ -348,7 +348,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(136, new object[] { id, reason }, -1);
+            Send(Protocol.Unlock, new object[] { id, reason }, -1);
         }
 
         /// <summary>
@@ -369,7 +369,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(138, new object[] { id, code }, -1);
+            Send(Protocol.Redeem, new object[] { id, code }, -1);
         }
 
         public static void PlayLottery(Action<bool, int, string> cb)
@@ -388,7 +388,7 @@ namespace PeakCoinMod
             string id = NextId();
             Pending[id] = cb;
             // The three floats are always sent as zero from here.
-            Send(145, new object[] { id, 0f, 0f, 0f }, -1);
+            Send(Protocol.Lottery, new object[] { id, 0f, 0f, 0f }, -1);
         }
 
         public static void Transfer(int target, int amount, Action<bool, int, string> cb)
@@ -413,7 +413,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(150, new object[] { id, target, amount }, -1);
+            Send(Protocol.Transfer, new object[] { id, target, amount }, -1);
         }
 
         /// <summary>
@@ -434,7 +434,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             PoolPending[id] = cb;
-            Send(155, new object[] { id, poolId }, -1);
+            Send(Protocol.PoolClipRequest, new object[] { id, poolId }, -1);
         }
 
         public static void ReportClipInvalid(string clipId, string poolId, string bvid)
@@ -448,7 +448,7 @@ namespace PeakCoinMod
             }
             if (!ClientState.InRoom) return;
             // A null pool id or bvid goes out as an empty string.
-            Send(170, new object[] { clipId, poolId ?? "", bvid ?? "" }, -1);
+            Send(Protocol.ClipInvalid, new object[] { clipId, poolId ?? "", bvid ?? "" }, -1);
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(153, new object[] { id, taskId, clipId, watchedSeconds }, -1);
+            Send(Protocol.QuestClaim, new object[] { id, taskId, clipId, watchedSeconds }, -1);
         }
 
         /// <summary>
@@ -485,7 +485,7 @@ namespace PeakCoinMod
                     return;
                 }
                 if (ClientState.InRoom)
-                    Send(157, new object[] { clipId ?? "", poolId ?? "", score }, -1);
+                    Send(Protocol.Rating, new object[] { clipId ?? "", poolId ?? "", score }, -1);
             }
             catch (Exception e) { ModContext.LogError("[客户端] 上报评价失败: " + e.Message); }
         }
@@ -508,7 +508,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(158, new object[] { id, clipId ?? "" }, -1);
+            Send(Protocol.QuotaClaim, new object[] { id, clipId ?? "" }, -1);
         }
 
         /// <summary>
@@ -529,7 +529,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(163, new object[] { id, itemId ?? "" }, -1);
+            Send(Protocol.ShopBuy, new object[] { id, itemId ?? "" }, -1);
         }
 
         /// <summary>
@@ -550,7 +550,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(165, new object[] { id, kind ?? "", targetActor, itemName ?? "" }, -1);
+            Send(Protocol.Special, new object[] { id, kind ?? "", targetActor, itemName ?? "" }, -1);
         }
 
         /// <summary>
@@ -565,7 +565,7 @@ namespace PeakCoinMod
                     ModContext.Local.SegmentReset(segment);
                     return;
                 }
-                if (ClientState.InRoom) Send(162, segment, -1);
+                if (ClientState.InRoom) Send(Protocol.SegmentReset, segment, -1);
             }
             catch (Exception e) { ModContext.LogError("[客户端] 段重置同步失败: " + e.Message); }
         }
@@ -588,7 +588,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(147, new object[] { id }, -1);
+            Send(Protocol.Loan, new object[] { id }, -1);
         }
 
         /// <summary>
@@ -609,7 +609,7 @@ namespace PeakCoinMod
             }
             string id = NextId();
             Pending[id] = cb;
-            Send(161, new object[] { id, amount }, -1);
+            Send(Protocol.LoanRepay, new object[] { id, amount }, -1);
         }
 
         /// <summary>
@@ -670,8 +670,8 @@ namespace PeakCoinMod
                     // Config push with two strings; a copy from any other sender is logged and
                     // ignored. After applying, cached RPC prices are dropped and a status report
                     // goes out with the new pools fingerprint.
-                    case 131:
-                    case 144:
+                    case Protocol.CfgSync:
+                    case Protocol.CfgBroadcast:
                         object[] d = e.CustomData as object[];
                         if (d != null && d.Length >= 2)
                         {
@@ -685,7 +685,7 @@ namespace PeakCoinMod
                             }
                         }
                         break;
-                    case 152:
+                    case Protocol.Roster:
                         object[] r = e.CustomData as object[];
                         // Replaces the whole roster coin list; ClientRoster.Apply reads the
                         // layout.
@@ -693,8 +693,8 @@ namespace PeakCoinMod
                         break;
                     // Balance push: coins, stamina tier, flags, and an optional fourth quota
                     // value.
-                    case 133:
-                    case 140:
+                    case Protocol.WalletSync:
+                    case Protocol.WalletSet:
                         object[] d2 = e.CustomData as object[];
                         if (d2 != null && d2.Length >= 3 && e.Sender == MasterActor)
                         {
@@ -711,12 +711,12 @@ namespace PeakCoinMod
                                 ClientState.IsHostPlayer ? "房主调整" : "房主同步", delta);
                         }
                         break;
-                    case 135:
+                    case Protocol.ClipResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "短片");
                         break;
                     // Loan state: credit, debt, due time and overdue count. A null or
                     // unconvertible due time becomes 0.
-                    case 160:
+                    case Protocol.Profile:
                         object[] cr = e.CustomData as object[];
                         if (cr != null && cr.Length >= 4 && e.Sender == MasterActor)
                         {
@@ -727,22 +727,22 @@ namespace PeakCoinMod
                             ClientState.OverdueCount = WalletState.ToInt(cr[3]);
                         }
                         break;
-                    case 151:
+                    case Protocol.TransferResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "转账");
                         break;
-                    case 137:
+                    case Protocol.UnlockResult:
                         if (e.Sender == MasterActor) HandleUnlockResult(e.CustomData as object[]);
                         break;
-                    case 139:
+                    case Protocol.RedeemResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "兑换码");
                         break;
-                    case 146:
+                    case Protocol.LotteryResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "抽奖");
                         break;
-                    case 148:
+                    case Protocol.LoanResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "贷款");
                         break;
-                    case 156:
+                    case Protocol.PoolClipResult:
                         object[] pc = e.CustomData as object[];
                         // Needs at least eight fields; bvid and quality are optional and default
                         // to an empty string and 0. A reply whose id has no pending callback is
@@ -770,19 +770,19 @@ namespace PeakCoinMod
                             }
                         }
                         break;
-                    case 154:
+                    case Protocol.QuestResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "任务");
                         break;
-                    case 159:
+                    case Protocol.QuotaResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "观看次数");
                         break;
-                    case 164:
+                    case Protocol.ShopBuyResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "道具");
                         break;
-                    case 166:
+                    case Protocol.SpecialResult:
                         if (e.Sender == MasterActor) HandleResult(e.CustomData as object[], "特殊能力");
                         break;
-                    case 171:
+                    case Protocol.ClipAudio:
                         // 自己不发，忽略回显
                         if (e.Sender != LocalActor)
                         {
@@ -792,7 +792,7 @@ namespace PeakCoinMod
                             if (pkt != null) ClipAudioRelay.OnPacket(pkt);
                         }
                         break;
-                    case 168:
+                    case Protocol.HelloAck:
                         object[] hs = e.CustomData as object[];
                         if (hs != null && hs.Length >= 3 && e.Sender == MasterActor)
                         {
@@ -803,7 +803,7 @@ namespace PeakCoinMod
                             ModRuntime.ApplyHostAck(true, hs[1] is bool && (bool)hs[1], hs[2] is bool && (bool)hs[2]);
                         }
                         break;
-                    case 169:
+                    case Protocol.ModState:
                         object[] ms = e.CustomData as object[];
                         if (ms != null && ms.Length >= 2 && e.Sender == MasterActor)
                         {
@@ -813,7 +813,7 @@ namespace PeakCoinMod
                             ModRuntime.ApplyModState(ms[0] is bool && (bool)ms[0], ms[1] is bool && (bool)ms[1]);
                         }
                         break;
-                    case 143:
+                    case Protocol.Notice:
                         string t = e.CustomData as string;
                         // Text from any other player, not only the master, shows as a toast for 8
                         // seconds.

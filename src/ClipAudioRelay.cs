@@ -29,8 +29,6 @@ namespace PeakCoinMod
     /// </summary>
     public static class ClipAudioRelay
     {
-        /// <summary>Photon event code of the audio packets (Protocol.ClipAudio).</summary>
-        public const byte EventCode = 171;
         /// <summary>Largest sample count one packet carries (2 + 1 + 4 + 2 header bytes + 2 per sample).</summary>
         public const int MaxSamplesPerPacket = 4096;
         const int HeaderSize = 9;
@@ -125,7 +123,7 @@ namespace PeakCoinMod
                 {
                     RaiseEventOptions opt = new RaiseEventOptions();
                     opt.Receivers = ReceiverGroup.Others;
-                    PhotonNetwork.RaiseEvent(EventCode, packet, opt, SendOptions.SendReliable);
+                    PhotonNetwork.RaiseEvent(Protocol.ClipAudio, packet, opt, SendOptions.SendReliable);
                 }
                 catch (Exception e)
                 {

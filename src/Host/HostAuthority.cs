@@ -216,7 +216,7 @@ namespace PeakCoinMod.Host
                 count++;
             }
             list.Insert(0, count);
-            Send(152, list.ToArray());
+            Send(Protocol.Roster, list.ToArray());
         }
         private static void Prune()
         {
@@ -275,7 +275,7 @@ namespace PeakCoinMod.Host
                 ClientHud.Toast("[主机] " + text, 8f);
                 return;
             }
-            Send(143, "[主机] " + text, actor);
+            Send(Protocol.Notice, "[主机] " + text, actor);
         }
 
         // ---------- 配置 ----------
@@ -290,7 +290,7 @@ namespace PeakCoinMod.Host
             _lastBroadcast = Time.unscaledTime;
             string json = HostPlugin.Settings.ToPeerJson();
             string hash = Protocol.Hash(json);
-            Send(144, new object[] { json, hash });
+            Send(Protocol.CfgBroadcast, new object[] { json, hash });
             if (!silent) HostPlugin.Log.LogInfo("[主机端] 已广播配置给 " +
                 (PhotonNetwork.PlayerList != null ? PhotonNetwork.PlayerList.Length : 1) + " 名玩家。");
         }
@@ -324,7 +324,7 @@ namespace PeakCoinMod.Host
             {
                 ModRuntime.Enabled = false;
                 BroadcastModState();
-                Send(143, "[模组] 有 " + missing + " 名玩家未安装/未响应，已自动关闭。", -2);
+                Send(Protocol.Notice, "[模组] 有 " + missing + " 名玩家未安装/未响应，已自动关闭。", -2);
                 HostPlugin.Log.LogWarning("[模组] 有 " + missing + " 名玩家未安装/未响应，已自动关闭。");
             }
             else if (allChanged)
@@ -365,7 +365,7 @@ namespace PeakCoinMod.Host
         public static void BroadcastModState()
         {
             if (!IsMaster) return;
-            Send(169, new object[] { ModRuntime.Enabled, ModRuntime.AllPlayersHaveMod });
+            Send(Protocol.ModState, new object[] { ModRuntime.Enabled, ModRuntime.AllPlayersHaveMod });
         }
 
         // ---------- 房主自己也要有账 ----------
@@ -413,7 +413,7 @@ namespace PeakCoinMod.Host
         {
             if (actor == LocalActor) { SyncLocalWallet(); return; }
             var p = Get(actor);
-            Send(133, new object[] { p.coins, p.staminaTier, p.flags, p.quota }, actor);
+            Send(Protocol.WalletSync, new object[] { p.coins, p.staminaTier, p.flags, p.quota }, actor);
             PushProfile(actor);
         }
 
@@ -423,7 +423,7 @@ namespace PeakCoinMod.Host
             if (actor == LocalActor) { SyncLocalWallet(); return; }
             var p = Get(actor);
             var cfg = HostPlugin.Settings;
-            Send(160, new object[] {
+            Send(Protocol.Profile, new object[] {
                 p.credit, p.loanDebt, p.loanDueUtc, p.overdueCount, cfg.creditEnabled,
                 Mathf.Max(0, cfg.creditMin), Mathf.Max(1, cfg.loanAmount), Mathf.Max(0, cfg.loanInterestPercent), Mathf.Max(30, cfg.loanTermSeconds),
             }, actor);
@@ -481,13 +481,13 @@ namespace PeakCoinMod.Host
                 if (!IsMaster) return;
 
                 // 模组握手：记录版本并回报当前模组状态。
-                if (e.Code == 167)
+                if (e.Code == Protocol.Hello)
                 {
                     var hp = Get(e.Sender);
                     hp.hasMod = true;
                     hp.modVersion = e.CustomData as string ?? "";
                     hp.lastReport = Time.unscaledTime;
-                    Send(168,
+                    Send(Protocol.HelloAck,
                         new object[] { true, ModRuntime.Enabled, ModRuntime.AllPlayersHaveMod }, e.Sender);
                     EvaluateModPresence();
                     return;
@@ -495,21 +495,21 @@ namespace PeakCoinMod.Host
 
                 // 模组未启用时只处理配置请求和状态上报。
                 if (!ModRuntime.Active &&
-                    e.Code != 130 &&
-                    e.Code != 142)
+                    e.Code != Protocol.CfgRequest &&
+                    e.Code != Protocol.Report)
                     return;
 
                 var data = e.CustomData as object[];
                 switch (e.Code)
                 {
-                    case 130:
+                    case Protocol.CfgRequest:
                     {
                         HostPlugin.EnsurePools();
                         string json = HostPlugin.Settings.ToPeerJson();
-                        Send(131, new object[] { json, Protocol.Hash(json) }, e.Sender);
+                        Send(Protocol.CfgSync, new object[] { json, Protocol.Hash(json) }, e.Sender);
                         break;
                     }
-                    case 132:
+                    case Protocol.Spend:
                     {
                         if (e.CustomData == null) break;
                         var sp = Get(e.Sender);
@@ -557,57 +557,57 @@ namespace PeakCoinMod.Host
                         PushWallet(e.Sender);
                         break;
                     }
-                    case 134:
+                    case Protocol.ClipClaim:
                     {
                         if (data == null) break;
                         string tok = data.Length > 0 ? data[0] as string : null;
                         int secs = data.Length > 1 ? ToInt(data[1]) : 0;
                         string msg;
                         bool ok = TryClip(e.Sender, secs, out msg);
-                        Send(135, new object[] { tok, ok, Get(e.Sender).coins, msg }, e.Sender);
+                        Send(Protocol.ClipResult, new object[] { tok, ok, Get(e.Sender).coins, msg }, e.Sender);
                         break;
                     }
-                    case 136:
+                    case Protocol.Unlock:
                         if (data != null) HandleUnlock(e.Sender, data);
                         break;
-                    case 138:
+                    case Protocol.Redeem:
                     {
                         if (data == null) break;
                         string tok = data[0] as string;
                         string code = data[1] as string;
                         string msg;
                         bool ok = TryRedeem(e.Sender, code, out msg);
-                        Send(139, new object[] { tok, ok, Get(e.Sender).coins, msg }, e.Sender);
+                        Send(Protocol.RedeemResult, new object[] { tok, ok, Get(e.Sender).coins, msg }, e.Sender);
                         break;
                     }
-                    case 142:
+                    case Protocol.Report:
                         if (data != null) HandleReport(e.Sender, data);
                         break;
-                    case 145:
+                    case Protocol.Lottery:
                         if (data != null) HandleLottery(e.Sender, data);
                         break;
-                    case 147:
+                    case Protocol.Loan:
                         if (data != null) HandleLoan(e.Sender, data);
                         break;
-                    case 161:
+                    case Protocol.LoanRepay:
                         if (data != null) HandleLoanRepay(e.Sender, data);
                         break;
-                    case 162:
+                    case Protocol.SegmentReset:
                         if (e.CustomData != null) HandleSegmentReset(e.Sender, ToInt(e.CustomData));
                         break;
-                    case 163:
+                    case Protocol.ShopBuy:
                         if (data != null) HandleShopBuy(e.Sender, data);
                         break;
-                    case 165:
+                    case Protocol.Special:
                         if (data != null) HandleSpecial(e.Sender, data);
                         break;
-                    case 150:
+                    case Protocol.Transfer:
                         if (data != null) HandleTransfer(e.Sender, data);
                         break;
-                    case 155:
+                    case Protocol.PoolClipRequest:
                         if (data != null) HandlePoolClipRequest(e.Sender, data);
                         break;
-                    case 170:
+                    case Protocol.ClipInvalid:
                     {
                         if (data != null)
                             MarkClipInvalid(e.Sender,
@@ -616,10 +616,10 @@ namespace PeakCoinMod.Host
                                 data.Length > 2 ? data[2] as string : "");
                         break;
                     }
-                    case 153:
+                    case Protocol.QuestClaim:
                         if (data != null) HandleQuestClaim(e.Sender, data);
                         break;
-                    case 157:
+                    case Protocol.Rating:
                     {
                         if (data != null)
                             RecordRating(e.Sender,
@@ -628,7 +628,7 @@ namespace PeakCoinMod.Host
                                 data.Length > 2 ? ToInt(data[2]) : 1);
                         break;
                     }
-                    case 158:
+                    case Protocol.QuotaClaim:
                     {
                         // 观看短片补次数：只能补被分配过且这次运行还没看过的同一个短片。
                         if (data != null) HandleQuotaClaim(e.Sender, data);
@@ -680,7 +680,7 @@ namespace PeakCoinMod.Host
                 p.coins -= cost;
                 ApplyUnlock(p, reason);
             }
-            Send(137, new object[]
+            Send(Protocol.UnlockResult, new object[]
             {
                 tok, ok, p.coins,
                 ok ? "已解锁" : "校验失败", p.staminaTier, p.flags,
@@ -733,9 +733,9 @@ namespace PeakCoinMod.Host
                     string hostFp = PoolUtil.Fingerprint(HostPlugin.Settings.pools);
                     if (peerFp != hostFp)
                     {
-                        Send(143, "内容池数据与本机不一致，正在重新下发配置。", sender);
+                        Send(Protocol.Notice, "内容池数据与本机不一致，正在重新下发配置。", sender);
                         string pj = HostPlugin.Settings.ToPeerJson();
-                        Send(131, new object[] { pj, Protocol.Hash(pj) }, sender);
+                        Send(Protocol.CfgSync, new object[] { pj, Protocol.Hash(pj) }, sender);
                     }
                 }
             }
@@ -805,7 +805,7 @@ namespace PeakCoinMod.Host
             var cfg = HostPlugin.Settings;
             if (p.coins - cfg.lotteryCost < -MaxDebt)
             {
-                Send(146, new object[] { tok, false, p.coins, "负债已达上限，无法抽奖" }, sender);
+                Send(Protocol.LotteryResult, new object[] { tok, false, p.coins, "负债已达上限，无法抽奖" }, sender);
                 return;
             }
             p.coins -= cfg.lotteryCost;
@@ -836,7 +836,7 @@ namespace PeakCoinMod.Host
                 msg = "未知奖品";
             }
             PushWallet(sender);
-            Send(146, new object[] { tok, true, p.coins, msg }, sender);
+            Send(Protocol.LotteryResult, new object[] { tok, true, p.coins, msg }, sender);
         }
 
         private static Character FindCharacter(int actor)
@@ -965,7 +965,7 @@ namespace PeakCoinMod.Host
             string itemId = req.Length > 1 ? req[1] as string : null;
             string msg;
             bool ok = TryBuyItem(sender, itemId, out msg);
-            Send(164, new object[] { tok, ok, Get(sender).coins, msg }, sender);
+            Send(Protocol.ShopBuyResult, new object[] { tok, ok, Get(sender).coins, msg }, sender);
         }
 
         public static bool TrySpecial(int actor, string kind, int targetActor, string itemName, out string message)
@@ -1060,7 +1060,7 @@ namespace PeakCoinMod.Host
             string extra = req.Length > 3 ? req[3] as string : null;
             string msg;
             bool ok = TrySpecial(sender, kind, target, extra, out msg);
-            Send(166, new object[] { tok, ok, Get(sender).coins, msg }, sender);
+            Send(Protocol.SpecialResult, new object[] { tok, ok, Get(sender).coins, msg }, sender);
         }
 
         private static void PushWalletIfRemote(int actor)
@@ -1077,18 +1077,18 @@ namespace PeakCoinMod.Host
 
             if (target < 0 || target == sender || amount <= 0)
             {
-                Send(151, new object[] { tok, false, p.coins, "参数无效" }, sender);
+                Send(Protocol.TransferResult, new object[] { tok, false, p.coins, "参数无效" }, sender);
                 return;
             }
             if (!Peers.ContainsKey(target))
             {
                 // 对方不在账本里（可能是房主本人，或刚离开）
-                Send(151, new object[] { tok, false, p.coins, "对方不在账本中（可能是房主或已离开）" }, sender);
+                Send(Protocol.TransferResult, new object[] { tok, false, p.coins, "对方不在账本中（可能是房主或已离开）" }, sender);
                 return;
             }
             if (p.coins < amount)
             {
-                Send(151, new object[] { tok, false, p.coins, "余额不足" }, sender);
+                Send(Protocol.TransferResult, new object[] { tok, false, p.coins, "余额不足" }, sender);
                 return;
             }
             p.coins -= amount;
@@ -1096,7 +1096,7 @@ namespace PeakCoinMod.Host
             PushWallet(sender);
             PushWallet(target);
             BroadcastRoster();
-            Send(151, new object[] { tok, true, p.coins, "已转账 " + amount + " 给 #" + target }, sender);
+            Send(Protocol.TransferResult, new object[] { tok, true, p.coins, "已转账 " + amount + " 给 #" + target }, sender);
         }
 
         // ================== 信用 / 贷款（房主权威）==================
@@ -1108,7 +1108,7 @@ namespace PeakCoinMod.Host
             bool ok = TryBorrow(sender, out msg);
             PeerState p = Get(sender);
             PushWallet(sender);
-            Send(148, new object[] { tok, ok, p.coins, msg }, sender);
+            Send(Protocol.LoanResult, new object[] { tok, ok, p.coins, msg }, sender);
         }
 
         public static bool TryBorrow(int actor, out string message)
@@ -1189,7 +1189,7 @@ namespace PeakCoinMod.Host
             bool ok = TryRepay(sender, amount, out msg);
             var p = Get(sender);
             PushWallet(sender);
-            Send(148, new object[] { tok, ok, p.coins, msg }, sender);
+            Send(Protocol.LoanResult, new object[] { tok, ok, p.coins, msg }, sender);
         }
 
         /// <summary>换层：清解锁（每段都是新地图，体现"换地图道具就没了"）。</summary>
@@ -1277,7 +1277,7 @@ namespace PeakCoinMod.Host
             if (clearCoins) lp.coins = 0;
             SyncLocalWallet();
             if (clearCoins)
-                Send(143, "[主机] 新的一局开始：金币已清零。", -2);
+                Send(Protocol.Notice, "[主机] 新的一局开始：金币已清零。", -2);
             HostPlugin.Log.LogInfo("[主机端] 新的一局开始（RunId=" + _lastRunId +
                 "），金币清零=" + clearCoins + "，付费解锁已重置。");
         }
@@ -1441,7 +1441,7 @@ namespace PeakCoinMod.Host
                 for (int i = allowed; i < list.Count; i++) KillIfNeeded(list[i].Key);
                 HostPlugin.Log.LogInfo("[主机端] 登机结算：可登机 " + Mathf.Min(allowed, list.Count) +
                                      " 人，其余 " + Mathf.Max(0, list.Count - allowed) + " 人被留下。");
-                Send(143, "[主机] 登机结算完成：资产前 " + allowed + " 名可登机。", -2);
+                Send(Protocol.Notice, "[主机] 登机结算完成：资产前 " + allowed + " 名可登机。", -2);
                 BroadcastRoster();
             }
             catch (Exception e) { HostPlugin.Log.LogError("[主机端] 登机结算失败: " + e.Message); }
@@ -1525,18 +1525,18 @@ namespace PeakCoinMod.Host
             {
                 if (!cfg.quotaEnabled)
                 {
-                    Send(156, new object[] { tok, false, "", "", 0, 0, "", "房主没有开启观看次数" }, sender);
+                    Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "房主没有开启观看次数" }, sender);
                     return;
                 }
                 if (!cfg.quotaRefillEnabled)
                 {
-                    Send(156, new object[] { tok, false, "", "", 0, 0, "", "房主已关闭「看短片补充次数」" }, sender);
+                    Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "房主已关闭「看短片补充次数」" }, sender);
                     return;
                 }
                 var qp = Get(sender);
                 if (qp.quota >= 0 && qp.quota >= Mathf.Max(1, cfg.quotaMax))
                 {
-                    Send(156, new object[] { tok, false, "", "", 0, 0, "", "观看次数已满（" + cfg.quotaMax + "）" }, sender);
+                    Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "观看次数已满（" + cfg.quotaMax + "）" }, sender);
                     return;
                 }
                 poolId = string.IsNullOrEmpty(cfg.quotaRefillPool) ? "pool_net" : cfg.quotaRefillPool;
@@ -1545,7 +1545,7 @@ namespace PeakCoinMod.Host
             var pool = FindPool(cfg, poolId);
             if (pool == null || pool.clips == null || pool.clips.Count == 0)
             {
-                Send(156, new object[] { tok, false, "", "", 0, 0, "", "内容池不存在或为空：" + poolId }, sender);
+                Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "内容池不存在或为空：" + poolId }, sender);
                 return;
             }
 
@@ -1555,7 +1555,7 @@ namespace PeakCoinMod.Host
                 if (p.quota < 0) p.quota = Mathf.Max(0, cfg.quotaInitial);
                 if (p.quota <= 0)
                 {
-                    Send(156, new object[] { tok, false, "", "", 0, 0, "", "观看次数不足，请先补充" }, sender);
+                    Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "观看次数不足，请先补充" }, sender);
                     return;
                 }
             }
@@ -1570,12 +1570,12 @@ namespace PeakCoinMod.Host
             }
             if (pool2.Count == 0)
             {
-                Send(156, new object[] { tok, false, "", "", 0, 0, "", "这个池没有可用 BV，或已全部看过" }, sender);
+                Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "这个池没有可用 BV，或已全部看过" }, sender);
                 return;
             }
             var rng = new System.Random(Guid.NewGuid().GetHashCode());
             var pick = PoolUtil.PickWeighted(pool2, rng);
-            if (pick == null) { Send(156, new object[] { tok, false, "", "", 0, 0, "", "内容池为空" }, sender); return; }
+            if (pick == null) { Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "内容池为空" }, sender); return; }
             p.grantedClips.Add(pick.id);
             p.grantedAt[pick.id] = Time.unscaledTime;
             if (!quotaPool && cfg.quotaEnabled && p.quota > 0)
@@ -1585,7 +1585,7 @@ namespace PeakCoinMod.Host
                 PushWallet(sender);
             }
             int coins = pool.coins > 0 ? pool.coins : 0;
-            Send(156, new object[]
+            Send(Protocol.PoolClipResult, new object[]
             {
                 tok, true, pick.id, pick.file, Mathf.RoundToInt(pick.seconds), coins,
                 pool.archive ?? "", "", pick.bvid ?? "", pool.quality,
@@ -1657,7 +1657,7 @@ namespace PeakCoinMod.Host
             int secs = req.Length > 3 ? ToInt(req[3]) : 0;
             string msg;
             bool ok = TryGrantQuest(sender, task, clip, secs, out msg);
-            Send(154, new object[] { tok, ok, Get(sender).coins, msg }, sender);
+            Send(Protocol.QuestResult, new object[] { tok, ok, Get(sender).coins, msg }, sender);
         }
 
         public static bool LocalQuest(string taskId, string clipId, int watchedSeconds, out string message)
@@ -1716,7 +1716,7 @@ namespace PeakCoinMod.Host
             bool ok = TryGrantQuota(sender, clip, out msg);
             var p = Get(sender);
             PushWallet(sender);
-            Send(159, new object[] { tok, ok, p.coins, msg }, sender);
+            Send(Protocol.QuotaResult, new object[] { tok, ok, p.coins, msg }, sender);
         }
 
         /// <summary>兑换码：不区分大小写，次数用完后从配置中删除。</summary>
