@@ -45,8 +45,8 @@ namespace PeakCoinMod
         public static Action<string> LogInfo = _ => { };
         public static Action<string> LogWarn = _ => { };
         public static Action<string> LogError = _ => { };
-        public static string Version = "3.5.0";
-        public static string Guid = "com.github.jallaria.modname";
+        public static string Version = ModVersion.Value;
+        public static string Guid = ModInfo.Guid;
         public static float HudScale = 1f;
         public static Action<HostConfig> ApplyHostConfig = _ => { };
         public static Action ReloadHostConfig = () => { };

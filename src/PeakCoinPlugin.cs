@@ -17,7 +17,7 @@ using UnityEngine;
 namespace PeakCoinMod
 {
     // 3.0 — 默认关闭，房主按键启用后成为权威，公共池跨局共享里程碑
-    [BepInPlugin("com.github.jallaria.modname", "PEAK 积分挑战", "3.5.0")]
+    [BepInPlugin(ModInfo.Guid, ModInfo.Name, ModVersion.Value)]
     public class PeakCoinPlugin : BaseUnityPlugin
     {
         internal static PeakCoinPlugin Instance;
@@ -38,8 +38,8 @@ namespace PeakCoinMod
             ModLog.Info = ModContext.LogInfo;
             ModLog.Warn = ModContext.LogWarn;
             ModLog.Error = ModContext.LogError;
-            ModContext.Version = "3.5.0";
-            ModContext.Guid = "com.github.jallaria.modname";
+            ModContext.Version = ModVersion.Value;
+            ModContext.Guid = ModInfo.Guid;
             ModContext.HostUiPresent = true;
             HudScaleConfig = Config.Bind("界面", "HudScale", 1.0f, "HUD 缩放（1 = 跟随分辨率）。");
             ModContext.HudScale = HudScaleConfig.Value;
@@ -62,13 +62,13 @@ namespace PeakCoinMod
 
             HostUI.Init();
 
-            HarmonyInstance = new Harmony("com.github.jallaria.modname");
+            HarmonyInstance = new Harmony(ModInfo.Guid);
             // The return value packs two counts as ok*10000+fail. For example, 37 patched and 2
             // failed gives 370002, which decodes as 370002/10000 = 37 and 370002%10000 = 2. The
             // decoding holds only while failures stay below 10000.
             int packed = ClientBootstrap.PatchAll(HarmonyInstance, typeof(PeakCoinPlugin).Assembly, s => Log.LogError(s));
             Log.LogInfo("[模组] 补丁加载完成：成功 " + packed / 10000 + " 个，失败 " + packed % 10000 + " 个。");
-            Log.LogInfo("[模组] PEAK 积分挑战 3.5.0 · 默认关闭 · 房主 F2 启用（需所有人安装），客户端自动握手。");
+            Log.LogInfo("[模组] " + ModInfo.Name + " " + ModVersion.Value + " · 默认关闭 · 房主 F2 启用（需所有人安装），客户端自动握手。");
         }
 
         private void Update()

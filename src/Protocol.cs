@@ -9,7 +9,7 @@ namespace PeakCoinMod
     {
         public const int Version = 3;
 
-        public const string ClientVersion = "3.5.0";
+        public const string ClientVersion = ModVersion.Value;
         public const byte CfgRequest = 130;
         public const byte CfgSync = 131;
 

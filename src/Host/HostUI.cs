@@ -396,7 +396,7 @@ namespace PeakCoinMod.Host
             switch (_tab) { case 0: DrawPrices(); break; case 1: DrawClips(); break; case 2: DrawGameplay(); break; case 3: DrawPlayers(); break; case 4: DrawCodes(); break; case 5: DrawRpcs(); break; case 6: DrawQuests(); break; case 7: DrawRatings(); break; }
             GUILayout.EndScrollView();
             // The footer ends with HostPlugin.ConfigPath so the host can find the saved file.
-            GUILayout.Label("作者 jallaria · GUID com.github.jallaria.modname · 配置 " + HostPlugin.ConfigPath, _small);
+            GUILayout.Label("作者 jallaria · GUID " + ModInfo.Guid + " · 配置 " + HostPlugin.ConfigPath, _small);
             GUILayout.EndArea();
         }
 
