@@ -695,15 +695,15 @@ namespace PeakCoinMod
                     // value.
                     case Protocol.WalletSync:
                     case Protocol.WalletSet:
-                        object[] d2 = e.CustomData as object[];
-                        if (d2 != null && d2.Length >= 3 && e.Sender == MasterActor)
+                        object[] wallet = e.CustomData as object[];
+                        if (wallet != null && wallet.Length >= 3 && e.Sender == MasterActor)
                         {
                             int prev = ClientWallet.Local.coins;
-                            int coins = WalletState.ToInt(d2[0]);
+                            int coins = WalletState.ToInt(wallet[0]);
                             // Example: 2,500,000 from the host is stored as 1,000,000.
                             if (coins < -1000000 || coins > 1000000) coins = Mathf.Clamp(coins, -1000000, 1000000);
-                            ClientWallet.ApplyAuthoritative(coins, WalletState.ToInt(d2[1]), WalletState.ToInt(d2[2]));
-                            if (d2.Length >= 4) ClientState.Quota = WalletState.ToInt(d2[3]);
+                            ClientWallet.ApplyAuthoritative(coins, WalletState.ToInt(wallet[1]), WalletState.ToInt(wallet[2]));
+                            if (wallet.Length >= 4) ClientState.Quota = WalletState.ToInt(wallet[3]);
                             // Measured from the wallet after the apply. A nonzero change writes
                             // one history entry, labelled by whether this player is the host.
                             int delta = ClientWallet.Local.coins - prev;

@@ -130,7 +130,7 @@ namespace PeakCoinMod
         }
 
         /// <summary>按配置时长播一段短片。</summary>
-        public static bool Show(string placement, System.Action<bool> onFinished)
+        public static bool Show(string placement, Action<bool> onFinished)
         {
             // Falls back to 15 seconds when the config isn't ready.
             int seconds = ClientConfig.Ready && ClientConfig.Cfg != null ? ClientConfig.Cfg.clipSeconds : 15;
@@ -140,7 +140,7 @@ namespace PeakCoinMod
 
         /// <summary>播一段短片。seconds 为观看秒数；minActiveSeconds / idleSeconds 随请求传给源；
         /// preferredProviderId 对应的源可用时优先用它。返回是否开始播放。</summary>
-        public static bool Show(string placement, int seconds, int minActiveSeconds, int idleSeconds, string preferredProviderId, System.Action<bool> onFinished)
+        public static bool Show(string placement, int seconds, int minActiveSeconds, int idleSeconds, string preferredProviderId, Action<bool> onFinished)
         {
             // A rejected request never calls its onFinished, so the caller must handle the false
             // return itself.
@@ -401,10 +401,10 @@ namespace PeakCoinMod
                 try
                 {
                     if (_player != null && _player.height > 0u && _player.width > 0u)
-                    { float va = (float)_player.width / (float)_player.height; if (va > 0.01f) return va; }
+                    { float va = (float)_player.width / _player.height; if (va > 0.01f) return va; }
                 }
                 catch { }
-                if (_rt != null && _rt.height > 0) return (float)_rt.width / (float)_rt.height;
+                if (_rt != null && _rt.height > 0) return (float)_rt.width / _rt.height;
                 return 16f / 9f;
             }
         }
@@ -415,7 +415,7 @@ namespace PeakCoinMod
             // example, 1920×1080 gives a scale of about 0.667, so 1280 wide, and 1280/1.778 gives
             // 720 high. A portrait 1080×1920 gives 720×1280.
             if (vw <= 0 || vh <= 0) return;
-            float ar = OverrideAspect > 0.01f ? OverrideAspect : (float)vw / (float)vh;
+            float ar = OverrideAspect > 0.01f ? OverrideAspect : (float)vw / vh;
             const int maxSide = 1280;
             float s = Mathf.Min((float)maxSide / vw, (float)maxSide / vh); if (s <= 0) s = 1f;
             // The bitwise mask clears the lowest bit, rounding down to an even value, and the Max

@@ -22,8 +22,8 @@ namespace PeakCoinMod.Host
         private static float _lastRoster = -99f;
         private static string _lastRunId = "";
         /// <summary>房主看到的评价记录（内存 + CSV，不进全局 JSON）。</summary>
-        public static readonly System.Collections.Generic.List<RatingRecord> Ratings =
-            new System.Collections.Generic.List<RatingRecord>();
+        public static readonly List<RatingRecord> Ratings =
+            new List<RatingRecord>();
 
         public static void ClearRatings() { Ratings.Clear(); }
 
@@ -52,7 +52,7 @@ namespace PeakCoinMod.Host
                 clipId = clipId ?? "",
                 poolId = poolId ?? "",
                 score = Mathf.Clamp(score, 0, 2),
-                when = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                when = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
             };
             Ratings.Add(rec);
             HostPlugin.Log.LogInfo("[主机端] 收到评价 " + rec.nickname + " · " +
@@ -62,10 +62,10 @@ namespace PeakCoinMod.Host
         /// <summary>导出当前房间评价为 CSV。</summary>
         public static string ExportRatings()
         {
-            string dir = System.IO.Path.GetDirectoryName(HostPlugin.ConfigPath);
+            string dir = Path.GetDirectoryName(HostPlugin.ConfigPath);
             if (string.IsNullOrEmpty(dir)) dir = BepInEx.Paths.ConfigPath;
-            System.IO.Directory.CreateDirectory(dir);
-            string path = System.IO.Path.Combine(dir, "ratings_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".csv");
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "ratings_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".csv");
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("时间,玩家,玩家ID,内容池,短片ID,评价");
             foreach (var r in Ratings)
@@ -76,7 +76,7 @@ namespace PeakCoinMod.Host
                     Csv(r.when), Csv(r.nickname), r.actor.ToString(), Csv(r.poolId), Csv(r.clipId), sc,
                 }));
             }
-            System.IO.File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(true));
+            File.WriteAllText(path, sb.ToString(), new System.Text.UTF8Encoding(true));
             return path;
         }
 
@@ -754,9 +754,9 @@ namespace PeakCoinMod.Host
             // 封包顺序 [0]userId [1]coins [2]tier [3]flags [4]x [5]y [6]z [7]已看过列表 [8]内容池指纹。
             if (!p.reported)
             {
-                p.coins = Mathf.Clamp(ToInt(r.Length > 1 ? r[1] : (object)null), -MaxDebt, 1000000);
-                p.staminaTier = Mathf.Max(0, ToInt(r.Length > 2 ? r[2] : (object)null));
-                p.flags = ToInt(r.Length > 3 ? r[3] : (object)null);
+                p.coins = Mathf.Clamp(ToInt(r.Length > 1 ? r[1] : null), -MaxDebt, 1000000);
+                p.staminaTier = Mathf.Max(0, ToInt(r.Length > 2 ? r[2] : null));
+                p.flags = ToInt(r.Length > 3 ? r[3] : null);
                 p.reported = true;
                 p.lastDaily = Time.unscaledTime;
                 if (HostPlugin.Settings.quotaEnabled) p.quota = Mathf.Max(0, HostPlugin.Settings.quotaInitial);
@@ -791,9 +791,9 @@ namespace PeakCoinMod.Host
 
         private static readonly MethodInfo SpawnInHandMethod =
             typeof(CharacterItems).GetMethod("SpawnItemInHand",
-                System.Reflection.BindingFlags.Instance |
-                System.Reflection.BindingFlags.NonPublic |
-                System.Reflection.BindingFlags.Public,
+                BindingFlags.Instance |
+                BindingFlags.NonPublic |
+                BindingFlags.Public,
                 null,
                 new[] { typeof(string) },
                 null);
@@ -1258,7 +1258,7 @@ namespace PeakCoinMod.Host
         private static void ResetForNewRun()
         {
             bool clearCoins = HostPlugin.Settings.resetCoinsEachRun;
-            foreach (int actor in new System.Collections.Generic.List<int>(Peers.Keys))
+            foreach (int actor in new List<int>(Peers.Keys))
             {
                 var p = Get(actor);
                 if (p == null) continue;
@@ -1428,13 +1428,13 @@ namespace PeakCoinMod.Host
             if (!cfg.endGateEnabled || !IsMaster) return;
             try
             {
-                var list = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Character, int>>();
+                var list = new List<KeyValuePair<Character, int>>();
                 foreach (Character c in Character.AllCharacters)
                 {
                     if (c == null || c.isBot || c.photonView == null || c.photonView.Owner == null) continue;
                     var ps = Get(c.photonView.Owner.ActorNumber);
                     if (cfg.endRequireNoDebt && ps.coins < 0) { KillIfNeeded(c); continue; }
-                    list.Add(new System.Collections.Generic.KeyValuePair<Character, int>(c, ps.coins));
+                    list.Add(new KeyValuePair<Character, int>(c, ps.coins));
                 }
                 list.Sort((a, b) => b.Value.CompareTo(a.Value));
                 int allowed = Mathf.Max(1, cfg.endTopN);
@@ -1482,17 +1482,17 @@ namespace PeakCoinMod.Host
                 if (p.quota <= 0) { o.msg = "观看次数不足，请先补充"; return o; }
             }
 
-            var pool2 = new System.Collections.Generic.List<ClipEntry>();
+            var candidates = new List<ClipEntry>();
             foreach (var c in pool.clips)
             {
                 if (c == null || (string.IsNullOrEmpty(c.bvid) && string.IsNullOrEmpty(c.file))) continue;
                 if (p.seenClips.Contains(pool.id + "|" + c.id) || p.grantedClips.Contains(c.id)) continue;
-                pool2.Add(c);
+                candidates.Add(c);
             }
-            if (pool2.Count == 0) { o.msg = "这个池没有可用 BV，或已全部看过"; return o; }
+            if (candidates.Count == 0) { o.msg = "这个池没有可用 BV，或已全部看过"; return o; }
 
             var rng = new System.Random(Guid.NewGuid().GetHashCode());
-            var pick = PoolUtil.PickWeighted(pool2, rng);
+            var pick = PoolUtil.PickWeighted(candidates, rng);
             if (pick == null) { o.msg = "内容池为空"; return o; }
             p.grantedClips.Add(pick.id);
             p.grantedAt[pick.id] = Time.unscaledTime;
@@ -1560,21 +1560,21 @@ namespace PeakCoinMod.Host
                 }
             }
 
-            var pool2 = new System.Collections.Generic.List<ClipEntry>();
+            var candidates = new List<ClipEntry>();
             foreach (var c in pool.clips)
             {
                 if (c == null || (string.IsNullOrEmpty(c.bvid) && string.IsNullOrEmpty(c.file))) continue;
                 string key = pool.id + "|" + c.id;
                 if (p.seenClips.Contains(key) || p.grantedClips.Contains(c.id)) continue;
-                pool2.Add(c);
+                candidates.Add(c);
             }
-            if (pool2.Count == 0)
+            if (candidates.Count == 0)
             {
                 Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "这个池没有可用 BV，或已全部看过" }, sender);
                 return;
             }
             var rng = new System.Random(Guid.NewGuid().GetHashCode());
-            var pick = PoolUtil.PickWeighted(pool2, rng);
+            var pick = PoolUtil.PickWeighted(candidates, rng);
             if (pick == null) { Send(Protocol.PoolClipResult, new object[] { tok, false, "", "", 0, 0, "", "内容池为空" }, sender); return; }
             p.grantedClips.Add(pick.id);
             p.grantedAt[pick.id] = Time.unscaledTime;
