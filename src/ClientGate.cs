@@ -97,13 +97,13 @@ namespace PeakCoinMod
         }
         static bool CanApplyLocally(string reason) {
             switch (reason) {
-                case "unlock_sprint": return !ClientWallet.SprintUnlocked;
-                case "unlock_climb": return !ClientWallet.ClimbUnlocked;
-                case "unlock_rope": return !ClientWallet.RopeUnlocked;
-                case "unlock_vine": return !ClientWallet.VineUnlocked;
+                case Reasons.UnlockSprint: return !ClientWallet.SprintUnlocked;
+                case Reasons.UnlockClimb: return !ClientWallet.ClimbUnlocked;
+                case Reasons.UnlockRope: return !ClientWallet.RopeUnlocked;
+                case Reasons.UnlockVine: return !ClientWallet.VineUnlocked;
                 // Stamina regen only counts as unlockable when the configuration locks it.
-                case "unlock_stamina_regen": return ClientConfig.Cfg != null && ClientConfig.Cfg.staminaRegenLocked && !ClientWallet.StaminaRegenUnlocked;
-                case "stamina_upgrade": return !ClientWallet.StaminaMaxed;
+                case Reasons.UnlockStaminaRegen: return ClientConfig.Cfg != null && ClientConfig.Cfg.staminaRegenLocked && !ClientWallet.StaminaRegenUnlocked;
+                case Reasons.StaminaUpgrade: return !ClientWallet.StaminaMaxed;
             }
             return false;
         }

@@ -393,14 +393,14 @@ namespace PeakCoinMod
             {
                 if (_lastSpec != null && _lastSpec != spec)
                 {
-                    ClientGate.PayRequired("spectate_switch", 0, "切换观战");
+                    ClientGate.PayRequired(Reasons.SpectateSwitch, 0, "切换观战");
                 }
                 _lastSpec = spec;
                 _specAccum += dt;
                 if (_specAccum >= 60f)
                 {
                     _specAccum -= 60f;
-                    ClientGate.PayRequired("spectate", 0, "观战每分钟");
+                    ClientGate.PayRequired(Reasons.Spectate, 0, "观战每分钟");
                 }
             }
         }
@@ -432,7 +432,7 @@ namespace PeakCoinMod
             if (_distAccum >= step)
             {
                 _distAccum -= step;
-                ClientGate.TryCharge("distance", 0, "移动 " + Mathf.RoundToInt(step) + " 米");
+                ClientGate.TryCharge(Reasons.Distance, 0, "移动 " + Mathf.RoundToInt(step) + " 米");
             }
         }
 
@@ -919,10 +919,10 @@ namespace PeakCoinMod
             }
 
             Rect hideRect = new Rect(rect.xMax - Px(120), rect.yMax - Px(30), Px(112), Px(24));
-            int hidePrice = ClientConfig.Price("banner_hide", 0);
+            int hidePrice = ClientConfig.Price(Reasons.BannerHide, 0);
             if (GUI.Button(hideRect, "隐藏 " + hidePrice + " 币", _btn))
             {
-                if (ClientGate.TryCharge("banner_hide", 0, "隐藏横幅"))
+                if (ClientGate.TryCharge(Reasons.BannerHide, 0, "隐藏横幅"))
                 {
                     _bannerHidden[index] = true;
                     Toast("已隐藏横幅 " + (index + 1) + "。", 3f);
@@ -1007,15 +1007,15 @@ namespace PeakCoinMod
         private void DrawShopTab()
         {
             GUILayout.Label("— 解锁限制 —", _label);
-            UnlockRow("疾跑", "unlock_sprint", ClientWallet.SprintUnlocked);
-            UnlockRow("攀爬", "unlock_climb", ClientWallet.ClimbUnlocked);
-            UnlockRow("爬绳", "unlock_rope", ClientWallet.RopeUnlocked);
-            UnlockRow("爬藤蔓", "unlock_vine", ClientWallet.VineUnlocked);
+            UnlockRow("疾跑", Reasons.UnlockSprint, ClientWallet.SprintUnlocked);
+            UnlockRow("攀爬", Reasons.UnlockClimb, ClientWallet.ClimbUnlocked);
+            UnlockRow("爬绳", Reasons.UnlockRope, ClientWallet.RopeUnlocked);
+            UnlockRow("爬藤蔓", Reasons.UnlockVine, ClientWallet.VineUnlocked);
             GUILayout.BeginHorizontal();
             GUILayout.Label("体力上限 " + ClientWallet.StaminaPoints + "/100", _label, GUILayout.Width(Px(240)));
             // Once stamina is maxed the upgrade button becomes a dimmed "full" label.
             if (ClientWallet.StaminaMaxed) GUILayout.Label("已满", _dim, GUILayout.Width(Px(180)));
-            else if (GUILayout.Button("+" + ClientConfig.StaminaPerUpgrade + "（" + ClientConfig.Price("stamina_upgrade", 0) + " 币）", _btn, GUILayout.Width(Px(180)))) ClientGate.TryUnlock("stamina_upgrade");
+            else if (GUILayout.Button("+" + ClientConfig.StaminaPerUpgrade + "（" + ClientConfig.Price(Reasons.StaminaUpgrade, 0) + " 币）", _btn, GUILayout.Width(Px(180)))) ClientGate.TryUnlock(Reasons.StaminaUpgrade);
             GUILayout.EndHorizontal();
             HostConfig staminaCfg = ClientConfig.Cfg;
             GUILayout.Space(Px(6));
@@ -1044,14 +1044,14 @@ namespace PeakCoinMod
             if (!staminaCfg.staminaRegenLocked) GUILayout.Label("未启用限制", _dim, GUILayout.Width(Px(180)));
             else if (!staminaCfg.staminaRegenUnlockEnabled) GUILayout.Label("房主已关闭", _dim, GUILayout.Width(Px(180)));
             else if (ClientWallet.StaminaRegenUnlocked) GUILayout.Label("已解除", _dim, GUILayout.Width(Px(180)));
-            else if (GUILayout.Button("解除", _btn, GUILayout.Width(Px(180)))) ClientGate.TryUnlock("unlock_stamina_regen");
+            else if (GUILayout.Button("解除", _btn, GUILayout.Width(Px(180)))) ClientGate.TryUnlock(Reasons.UnlockStaminaRegen);
             GUILayout.EndHorizontal();
             // StaminaFraction is shown as a 0–100 figure rounded to the nearest whole number.
             GUILayout.Label("当前体力上限：" + Mathf.RoundToInt(ClientWallet.StaminaFraction * 100f) + "/100", _small);
             GUILayout.Space(Px(8));
             GUILayout.Label("— 特权 —", _label);
             GUILayout.BeginHorizontal();
-            GUILayout.Label("修改小名（" + ClientConfig.Price("nickname", 0) + " 币）", _label, GUILayout.Width(Px(240)));
+            GUILayout.Label("修改小名（" + ClientConfig.Price(Reasons.Nickname, 0) + " 币）", _label, GUILayout.Width(Px(240)));
             // The text field caps input at 18 characters, and a null buffer is treated as empty.
             _nickInput = GUILayout.TextField(_nickInput ?? "", 18, GUILayout.Width(Px(200)));
             if (GUILayout.Button("购买", _btn, GUILayout.Width(Px(80)))) BuyNickname();
@@ -1066,8 +1066,8 @@ namespace PeakCoinMod
             if (GUILayout.Button("观看短片", _btn, GUILayout.Height(Px(36)))) StartClip("shop");
             GUILayout.Space(Px(8));
             GUILayout.Label("— 观战 / 死亡 —", _label);
-            GUILayout.Label("死亡黑幕解锁：" + ClientConfig.Price("death_curtain", 0) + " 币 · 观战每分钟：" + ClientConfig.Price("spectate", 0) + " 币 · 切换观战：" + ClientConfig.Price("spectate_switch", 0) + " 币", _small);
-            GUILayout.Label("移动收费：每 " + Mathf.RoundToInt(cfg.distanceMeters) + " 米 " + ClientConfig.Price("distance", 0) + " 币 · 每日扣费：" + cfg.dailyCost + " 币", _small);
+            GUILayout.Label("死亡黑幕解锁：" + ClientConfig.Price(Reasons.DeathCurtain, 0) + " 币 · 观战每分钟：" + ClientConfig.Price(Reasons.Spectate, 0) + " 币 · 切换观战：" + ClientConfig.Price(Reasons.SpectateSwitch, 0) + " 币", _small);
+            GUILayout.Label("移动收费：每 " + Mathf.RoundToInt(cfg.distanceMeters) + " 米 " + ClientConfig.Price(Reasons.Distance, 0) + " 币 · 每日扣费：" + cfg.dailyCost + " 币", _small);
         }
 
         /// <summary>
@@ -1114,7 +1114,7 @@ namespace PeakCoinMod
                 Toast("当前状态不能回满体力。", 3f);
                 return;
             }
-            if (!ClientGate.TryCharge("stamina_refill", 0, "体力回满")) return;
+            if (!ClientGate.TryCharge(Reasons.StaminaRefill, 0, "体力回满")) return;
             c.data.currentStamina = Mathf.Max(0.01f, c.GetMaxStamina());
             _lastStaminaRefill = Time.unscaledTime;
             Toast("体力已回满。", 3f);
@@ -1132,7 +1132,7 @@ namespace PeakCoinMod
                 Toast("小名至少 2 个字符。", 3f);
                 return;
             }
-            if (!ClientGate.TryCharge("nickname", 0, "修改小名")) return;
+            if (!ClientGate.TryCharge(Reasons.Nickname, 0, "修改小名")) return;
             try
             {
                 PhotonNetwork.NickName = nick;
@@ -1497,7 +1497,7 @@ namespace PeakCoinMod
 
         private void StartQuotaRefillAttempt(int attempt)
         {
-            ClientNet.RequestPoolClip("__quota__", (info) =>
+            ClientNet.RequestPoolClip(PoolUtil.QuotaPoolId, (info) =>
             {
                 if (!info.ok) { Toast(info.msg, 4f); return; }
                 // Quota refills need a playable video: a clip with no video id is rejected when it
@@ -1508,7 +1508,7 @@ namespace PeakCoinMod
                     return;
                 }
                 int seconds = Mathf.Max(1, info.seconds);
-                PlayPoolClip("__quota__", info, seconds, delegate ()
+                PlayPoolClip(PoolUtil.QuotaPoolId, info, seconds, delegate ()
                 {
                     ClipFlow.ContextClipId = info.clipId;
                     ClipFlow.ContextPool = "quota";
@@ -1733,12 +1733,12 @@ namespace PeakCoinMod
             GUILayout.Label("你死了", _title);
             GUILayout.Space(Px(8));
             GUILayout.Label("黑幕遮住了你的屏幕，按键已被拦截。", _label);
-            int price = ClientConfig.Price("death_curtain", 0);
+            int price = ClientConfig.Price(Reasons.DeathCurtain, 0);
             GUILayout.Label("支付 " + price + " 币（可扣成负债）即可移除黑幕。", _small);
             GUILayout.Space(Px(12));
             if (GUILayout.Button("支付 " + price + " 币，移除黑幕", _btn, GUILayout.Height(Px(44))))
             {
-                if (ClientGate.PayRequired("death_curtain", 0, "移除死亡黑幕"))
+                if (ClientGate.PayRequired(Reasons.DeathCurtain, 0, "移除死亡黑幕"))
                 {
                     _deathPaid = true;
                     _lastSpec = null;

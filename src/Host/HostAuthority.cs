@@ -691,14 +691,14 @@ namespace PeakCoinMod.Host
         {
             switch (reason)
             {
-                case "unlock_sprint": return (p.flags & 1) == 0;
-                case "unlock_climb": return (p.flags & 2) == 0;
-                case "unlock_rope": return (p.flags & 4) == 0;
-                case "unlock_vine": return (p.flags & 8) == 0;
-                case "unlock_stamina_regen":
+                case Reasons.UnlockSprint: return (p.flags & 1) == 0;
+                case Reasons.UnlockClimb: return (p.flags & 2) == 0;
+                case Reasons.UnlockRope: return (p.flags & 4) == 0;
+                case Reasons.UnlockVine: return (p.flags & 8) == 0;
+                case Reasons.UnlockStaminaRegen:
                     return HostPlugin.Settings.staminaRegenLocked
                         && (p.flags & 16) == 0;
-                case "stamina_upgrade":
+                case Reasons.StaminaUpgrade:
                     return HostPlugin.Settings.initialStamina + p.staminaTier * HostPlugin.Settings.staminaPerUpgrade
                            < HostPlugin.Settings.maxStamina;
                 default: return false;
@@ -709,12 +709,12 @@ namespace PeakCoinMod.Host
         {
             switch (reason)
             {
-                case "unlock_sprint": p.flags |= 1; break;
-                case "unlock_climb": p.flags |= 2; break;
-                case "unlock_rope": p.flags |= 4; break;
-                case "unlock_vine": p.flags |= 8; break;
-                case "unlock_stamina_regen": p.flags |= 16; break;
-                case "stamina_upgrade": p.staminaTier += 1; break;
+                case Reasons.UnlockSprint: p.flags |= 1; break;
+                case Reasons.UnlockClimb: p.flags |= 2; break;
+                case Reasons.UnlockRope: p.flags |= 4; break;
+                case Reasons.UnlockVine: p.flags |= 8; break;
+                case Reasons.UnlockStaminaRegen: p.flags |= 16; break;
+                case Reasons.StaminaUpgrade: p.staminaTier += 1; break;
             }
         }
         private static void HandleReport(int sender, object[] r)
@@ -1460,7 +1460,7 @@ namespace PeakCoinMod.Host
             var o = new PoolClipInfo();
             var cfg = HostPlugin.Settings;
 
-            bool quotaPool = poolId == "__quota__";
+            bool quotaPool = poolId == PoolUtil.QuotaPoolId;
             if (quotaPool)
             {
                 if (!cfg.quotaEnabled) { o.msg = "房主没有开启观看次数"; return o; }
@@ -1520,7 +1520,7 @@ namespace PeakCoinMod.Host
             string poolId = req.Length > 1 ? req[1] as string : null;
             var cfg = HostPlugin.Settings;
 
-            bool quotaPool = poolId == "__quota__";
+            bool quotaPool = poolId == PoolUtil.QuotaPoolId;
             if (quotaPool)
             {
                 if (!cfg.quotaEnabled)

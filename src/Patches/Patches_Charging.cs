@@ -32,9 +32,9 @@ namespace PeakCoinMod.Patches
                 if (!interactor.player.HasEmptySlot(__instance.itemID)) return true;
             }
             catch { return true; }
-            if (!ClientGate.CanAfford("pickup", 0))
+            if (!ClientGate.CanAfford(Reasons.ItemPickup, 0))
             {
-                ClientGate.Deny("pickup", 0, "捡起 " + SafeName(__instance));
+                ClientGate.Deny(Reasons.ItemPickup, 0, "捡起 " + SafeName(__instance));
                 return false;
             }
             return true;
@@ -74,7 +74,7 @@ namespace PeakCoinMod.Patches
                 nm = item.GetName();
             }
             catch { rarity = 0; }
-            return ClientGate.TryCharge("use", rarity, "使用 " + nm);
+            return ClientGate.TryCharge(Reasons.ItemUse, rarity, "使用 " + nm);
         }
     }
 
@@ -95,7 +95,7 @@ namespace PeakCoinMod.Patches
         private static bool Prefix(Campfire __instance, Character interactor)
         {
             if (!ClientState.InRunCharging || interactor == null || !interactor.IsLocal) return true;
-            return ClientGate.TryCharge("cook", 0, "营火交互");
+            return ClientGate.TryCharge(Reasons.Cook, 0, "营火交互");
         }
     }
 
@@ -123,11 +123,11 @@ namespace PeakCoinMod.Patches
                     }
                 }
                 catch { deaths = 0; }
-                return ClientGate.TryCharge("revive", Mathf.Max(1, deaths), "复活场地");
+                return ClientGate.TryCharge(Reasons.Revive, Mathf.Max(1, deaths), "复活场地");
             }
             // Cursed luggage uses variant 1, every other chest variant 0.
             int rarity = (__instance is LuggageCursed) ? 1 : 0;
-            return ClientGate.TryCharge("chest", rarity, "开启箱子");
+            return ClientGate.TryCharge(Reasons.Chest, rarity, "开启箱子");
         }
     }
 
@@ -138,7 +138,7 @@ namespace PeakCoinMod.Patches
         private static bool Prefix(Peak.ScoutStatue __instance, Character interactor)
         {
             if (!ClientState.InRunCharging || interactor == null || !interactor.IsLocal) return true;
-            return ClientGate.TryCharge("statue", 0, "开启雕像");
+            return ClientGate.TryCharge(Reasons.Statue, 0, "开启雕像");
         }
     }
 
@@ -158,7 +158,7 @@ namespace PeakCoinMod.Patches
             if (!ClientState.InRunCharging || __instance == null) return true;
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
-            return ClientGate.TryCharge("reach", 0, "伸手/拉人");
+            return ClientGate.TryCharge(Reasons.Reach, 0, "伸手/拉人");
         }
     }
 
@@ -174,7 +174,7 @@ namespace PeakCoinMod.Patches
             if (!ClientState.InRunCharging) return true;
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
-            return ClientGate.TryCharge("assist", 0, "扛起队友");
+            return ClientGate.TryCharge(Reasons.Assist, 0, "扛起队友");
         }
     }
 
@@ -188,7 +188,7 @@ namespace PeakCoinMod.Patches
             // Rescue has no character to test, so ownership of the hook's PhotonView decides
             // whether the local player pays.
             if (!__instance.photonView.IsMine) return true;
-            return ClientGate.TryCharge("assist", 0, "拉人");
+            return ClientGate.TryCharge(Reasons.Assist, 0, "拉人");
         }
     }
 
@@ -201,7 +201,7 @@ namespace PeakCoinMod.Patches
         /// </summary>
         private static bool Prefix()
         {
-            return ClientGate.TryCharge("emote", 0, "使用表情");
+            return ClientGate.TryCharge(Reasons.Emote, 0, "使用表情");
         }
     }
 
@@ -227,8 +227,8 @@ namespace PeakCoinMod.Patches
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
             if (!WouldJump(ch)) return true;
-            if (ClientGate.CanAfford("jump", 0)) return true;
-            ClientGate.Deny("jump", 0, "跳跃");
+            if (ClientGate.CanAfford(Reasons.Jump, 0)) return true;
+            ClientGate.Deny(Reasons.Jump, 0, "跳跃");
             return false;
         }
 
@@ -279,7 +279,7 @@ namespace PeakCoinMod.Patches
         private static void Postfix(Character __instance)
         {
             if (__instance == null || !__instance.IsLocal) return;
-            ClientGate.TryCharge("jump", 0, "跳跃");
+            ClientGate.TryCharge(Reasons.Jump, 0, "跳跃");
         }
     }
 
@@ -331,13 +331,13 @@ namespace PeakCoinMod.Patches
             // takes the price; a price of 0 skips both.
             if (now && !was)
             {
-                int price = ClientConfig.Price("sprint", 0);
+                int price = ClientConfig.Price(Reasons.Sprint, 0);
                 if (price > 0 && !ClientWallet.CanAfford(price))
                 {
                     ch.data.isSprinting = false;
-                    if (Time.unscaledTime - _lastDeny > 1.5f) { _lastDeny = Time.unscaledTime; ClientGate.Deny("sprint", 0, "冲刺"); }
+                    if (Time.unscaledTime - _lastDeny > 1.5f) { _lastDeny = Time.unscaledTime; ClientGate.Deny(Reasons.Sprint, 0, "冲刺"); }
                 }
-                else if (price > 0) ClientGate.TryCharge("sprint", 0, "冲刺");
+                else if (price > 0) ClientGate.TryCharge(Reasons.Sprint, 0, "冲刺");
             }
             // Stores the state after any forced stop, so a refused sprint leaves false and the
             // next frame the game sprints counts as a fresh attempt.
@@ -361,7 +361,7 @@ namespace PeakCoinMod.Patches
             if (!ClientState.InRunCharging || __instance == null) return true;
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
-            return ClientGate.TryCharge("climb", 0, "攀爬");
+            return ClientGate.TryCharge(Reasons.Climb, 0, "攀爬");
         }
     }
 
@@ -404,7 +404,7 @@ namespace PeakCoinMod.Patches
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
             if (ClientWallet.RopeUnlocked) return true;
-            ClientGate.Deny("unlock_rope", 0, "爬绳子");
+            ClientGate.Deny(Reasons.UnlockRope, 0, "爬绳子");
             return false;
         }
     }
@@ -422,7 +422,7 @@ namespace PeakCoinMod.Patches
             Character ch = CharacterRef.Invoke(__instance);
             if (ch == null || !ch.IsLocal) return true;
             if (ClientWallet.VineUnlocked) return true;
-            ClientGate.Deny("unlock_vine", 0, "爬藤蔓");
+            ClientGate.Deny(Reasons.UnlockVine, 0, "爬藤蔓");
             return false;
         }
     }
@@ -550,12 +550,12 @@ namespace PeakCoinMod.Patches
         {
             switch (type.ToString())
             {
-                case "Injury": return "injury";
-                case "Poison": return "poison";
-                case "Cold": return "cold";
-                case "Hot": return "hot";
-                case "Curse": return "curse";
-                case "Spores": return "spores";
+                case "Injury": return Reasons.Injury;
+                case "Poison": return Reasons.Poison;
+                case "Cold": return Reasons.Cold;
+                case "Hot": return Reasons.Hot;
+                case "Curse": return Reasons.Curse;
+                case "Spores": return Reasons.Spores;
                 default: return null;
             }
         }
@@ -578,12 +578,12 @@ namespace PeakCoinMod.Patches
             if (Time.unscaledTime - _last < 0.3f) return true;
             string key = option.type.ToString() + ":" + option.name;
             bool unlocked = ClientWallet.IsCosmeticUnlocked(key);
-            int swap = ClientConfig.Price("cosmetic", 0);
-            int fee = unlocked ? 0 : ClientConfig.Price("cosmetic_unlock", 0);
+            int swap = ClientConfig.Price(Reasons.Cosmetic, 0);
+            int fee = unlocked ? 0 : ClientConfig.Price(Reasons.CosmeticUnlock, 0);
             int cost = swap + fee;
             if (!ClientWallet.CanAfford(cost))
             {
-                ClientGate.Deny(unlocked ? "cosmetic" : "cosmetic_unlock", 0, "换装 " + key);
+                ClientGate.Deny(unlocked ? Reasons.Cosmetic : Reasons.CosmeticUnlock, 0, "换装 " + key);
                 return false;
             }
             // The local balance drops before the spend is queued for the network. The key is then
@@ -653,7 +653,7 @@ namespace PeakCoinMod.Patches
         {
             if (setting == null || !ClientState.InRunCharging) return true;
             if (Time.unscaledTime - _last < 0.5f) return true;
-            if (!ClientGate.TryCharge("settings", 0, "修改设置")) return false;
+            if (!ClientGate.TryCharge(Reasons.Settings, 0, "修改设置")) return false;
             _last = Time.unscaledTime;
             return true;
         }
@@ -671,7 +671,7 @@ namespace PeakCoinMod.Patches
             if (!ClientState.InRunCharging || __instance == null) return true;
             Character ch = __instance.character;
             if (ch == null || !ch.IsLocal) return true;
-            return ClientGate.TryCharge("ping", 0, "标记");
+            return ClientGate.TryCharge(Reasons.Ping, 0, "标记");
         }
     }
 
