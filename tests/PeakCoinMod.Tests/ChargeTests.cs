@@ -16,15 +16,10 @@ namespace PeakCoinMod.Tests
     public class ChargeTests
     {
         /// <summary>Writes host_config.json (coins kept across runs) and wallet.json with the given coins.</summary>
-        internal static string Prepare(Action<HostConfig> edit, int coins, string dir = null)
+        internal static string Prepare(Action<HostConfig> edit, int coins)
         {
-            dir ??= Game.NewConfigDir();
-            var cfg = new HostConfig { resetCoinsEachRun = false, dailyCost = 0 };
-            edit?.Invoke(cfg);
-            string mod = Path.Combine(dir, "PeakCoinMod");
-            Directory.CreateDirectory(mod);
-            File.WriteAllText(Path.Combine(mod, "host_config.json"), JsonConvert.SerializeObject(cfg));
-            File.WriteAllText(Path.Combine(mod, "wallet.json"), JsonConvert.SerializeObject(new WalletState { coins = coins }));
+            string dir = HostPeer.Dir(c => { c.resetCoinsEachRun = false; c.dailyCost = 0; edit?.Invoke(c); });
+            File.WriteAllText(Path.Combine(dir, "PeakCoinMod", "wallet.json"), JsonConvert.SerializeObject(new WalletState { coins = coins }));
             return dir;
         }
 

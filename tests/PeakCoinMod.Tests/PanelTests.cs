@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json;
 using PeakCoinMod.Host;
 using Photon.Pun;
 using Photon.Realtime;
@@ -19,12 +18,7 @@ namespace PeakCoinMod.Tests
     internal static class CKit
     {
         /// <summary>A new config folder, with host_config.json edited before boot when asked.</summary>
-        public static string Dir(Action<HostConfig> edit = null)
-        {
-            string dir = Game.NewConfigDir();
-            if (edit != null) { var c = new HostConfig(); edit(c); Put(dir, "host_config.json", Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(c))); }
-            return dir;
-        }
+        public static string Dir(Action<HostConfig> edit = null) => edit == null ? Game.NewConfigDir() : HostPeer.Dir(edit);
 
         /// <summary>Writes a file under the folder's PeakCoinMod/.</summary>
         public static void Put(string dir, string rel, byte[] bytes)
